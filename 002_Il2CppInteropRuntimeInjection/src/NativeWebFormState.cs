@@ -37,7 +37,7 @@ public static class NativeWebFormState
             {
                 // An owner that was never given a reference reads as null, and nothing is
                 // allocated.
-                if (!Store.References.TryGetValue(managedOwner, out references))
+                if (!Store.References.TryGetValue(managedOwner, ref references))
                     return null;
                 retained = references[index];
                 // Returns a new base Il2CppSystem.Object wrapper over the stored pointer rather
@@ -70,7 +70,7 @@ public static class NativeWebFormState
             replacement = (Il2CppSystem.Object?)value;
             lock (Store.Sync)
             {
-                if (!Store.References.TryGetValue(managedOwner, out references))
+                if (!Store.References.TryGetValue(managedOwner, ref references))
                 {
                     // Clearing a slot on an owner with no array is a no-op, so null writes never
                     // allocate.
@@ -105,7 +105,7 @@ public static class NativeWebFormState
         {
             Il2CppSystem.Object managedOwner = RequireOwner(owner);
             lock (Store.Sync)
-                return Store.Scalars.TryGetValue(managedOwner, out values) && values[0] != 0;
+                return Store.Scalars.TryGetValue(managedOwner, ref values) && values[0] != 0;
         }
         finally
         {
@@ -122,7 +122,7 @@ public static class NativeWebFormState
             Il2CppSystem.Object managedOwner = RequireOwner(owner);
             lock (Store.Sync)
             {
-                if (!Store.Scalars.TryGetValue(managedOwner, out values))
+                if (!Store.Scalars.TryGetValue(managedOwner, ref values))
                 {
                     // Storing false on an owner with no entry allocates nothing, since the read
                     // already yields false.

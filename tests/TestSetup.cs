@@ -1,0 +1,4 @@
+using Xunit;
+
+// The runtime is a process-wide singleton, so tests that create one must not overlap.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
