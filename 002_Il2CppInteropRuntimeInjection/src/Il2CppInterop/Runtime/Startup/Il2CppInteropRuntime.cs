@@ -1,3 +1,5 @@
+using Il2CppInterop.Runtime.Runtime;
+
 namespace Il2CppInterop.Runtime.Startup;
 
 /// <summary>
@@ -57,6 +59,7 @@ public sealed class Il2CppInteropRuntime
         {
             if (!ReferenceEquals(this, Volatile.Read(ref instance)))
                 throw new InvalidOperationException("A replaced IL2CPP interop runtime cannot start.");
+            UnityVersionHandler.Initialize(UnityVersion);
             nativeJobsReady = true;
         }
         return this;
