@@ -1,15 +1,34 @@
 // Does the host's part and no more: the game's mod loader creates and starts the runtime with its
-// own detour provider, and the native preloader calls each PublishDuringBootstrap inside the
-// bootstrap window. Every step prints what it returned or threw; off the game each one stops at its
-// host check.
+// own detour provider and the Class::Init its preloader resolved, and the native preloader calls
+// each PublishDuringBootstrap inside the bootstrap window. Then a mod registers and schedules a job.
+// Every step prints what it returned or threw; off the game each one stops at its host check.
+using System.Runtime.InteropServices;
+using Il2CppInterop.Runtime.Injection;
 using Il2CppInterop.Runtime.Startup;
 
 Step("create the runtime for Unity 2022.2.16", () =>
 {
-    var runtime = Il2CppInteropRuntime.Create(new Version(2022, 2, 16), new RefusingDetourProvider());
+    // No preloader runs here, so there is no Class::Init to hand in.
+    var runtime = Il2CppInteropRuntime.Create(new Version(2022, 2, 16), new RefusingDetourProvider(), classInit: 0);
     return $"current instance: {ReferenceEquals(runtime, Il2CppInteropRuntime.Instance)}";
 });
 Step("start the runtime", () => $"native jobs ready: {Il2CppInteropRuntime.Instance.Start().NativeJobsReady}");
+
+NativeJobRegistration? registration = null;
+Step("register a job callback", () =>
+{
+    registration = NativeJobRegistration.GetOrCreate(new CountJob(Count));
+    return $"reflection data 0x{registration.ReflectionData:X}";
+});
+Step("schedule the job and complete it", () =>
+{
+    using var job = NativeJobScheduler.ScheduleParallelFor(registration!, new Counter { Step = 2 }, length: 8, batchSize: 4);
+    job.Complete();
+    return $"completed: {job.IsCompleted}";
+});
+
+static void Count(ref Counter payload, nint additional, nint patches, ref JobRanges ranges, int index) =>
+    Interlocked.Add(ref payload.Total, payload.Step);
 
 static void Step(string name, Func<string> action)
 {
@@ -23,6 +42,27 @@ static void Step(string name, Func<string> action)
         result = $"{error.GetType().Name}: {error.Message}";
     }
     Console.WriteLine($"{name}: {result}");
+}
+
+internal delegate void CountJob(ref Counter payload, nint additional, nint patches, ref JobRanges ranges, int index);
+
+/// <summary>The job's payload: a reference-free struct, copied into native job memory.</summary>
+internal struct Counter
+{
+    public int Step;
+    public int Total;
+}
+
+/// <summary>The managed form of Unity's JobRanges, which the scheduler hands to each batch.</summary>
+[StructLayout(LayoutKind.Sequential)]
+internal struct JobRanges
+{
+    public int BatchSize;
+    public int NumJobs;
+    public int TotalIterationCount;
+    public int NumPhases;
+    public nint StartEndIndex;
+    public nint PhaseData;
 }
 
 /// <summary>

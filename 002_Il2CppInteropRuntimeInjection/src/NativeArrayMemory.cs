@@ -347,9 +347,9 @@ public static class NativeArrayMemory
     {
         ArgumentNullException.ThrowIfNull(source);
         using var lease = new CallLease();
-        var (payload, allocator) = NativeJobContainerCodec<TContainer>.EncodeProxyArrayView<TElement>(source, readOnly);
+        var (payload, _) = NativeJobContainerCodec<TContainer>.EncodeProxyArrayView<TElement>(source, readOnly);
         // A read-only request always reports 1, whatever the container holds.
-        return (payload.Buffer, payload.Value0, readOnly ? 1 : payload.Value1, allocator);
+        return (payload.Buffer, payload.Value0, readOnly ? 1 : 0, payload.Value1);
     }
 
     public static TContainer CreateSliceView<TElement, TContainer>(IntPtr buffer, int stride, int length)
@@ -375,13 +375,13 @@ public static class NativeArrayMemory
         return NativeJobContainerCodec<TContainer>.DecodeProxySliceView<TElement>(buffer, stride, length);
     }
 
-    public static (IntPtr Buffer, int Stride, int Length, int Allocator) ReadNativeSliceView<TElement, TContainer>(TContainer source)
+    public static (IntPtr Buffer, int Stride, int Length, int ElementSize) ReadNativeSliceView<TElement, TContainer>(TContainer source)
         where TElement : Il2CppObjectBase where TContainer : Il2CppObjectBase
     {
         ArgumentNullException.ThrowIfNull(source);
         using var lease = new CallLease();
-        var (payload, allocator) = NativeJobContainerCodec<TContainer>.EncodeProxySliceView<TElement>(source);
-        return (payload.Buffer, payload.Value0, payload.Value1, allocator);
+        var (payload, elementSize) = NativeJobContainerCodec<TContainer>.EncodeProxySliceView<TElement>(source);
+        return (payload.Buffer, payload.Value0, payload.Value1, elementSize);
     }
 
     public static int GetNativeSliceElementSize<TElement, TContainer>()
@@ -475,6 +475,6 @@ public static class NativeArrayMemory
         ArgumentNullException.ThrowIfNull(source);
         using var lease = new CallLease();
         var payload = NativeJobContainerCodec<TContainer>.EncodeArrayView<TElement>(source, readOnly);
-        return (payload.Buffer, payload.Value0, readOnly ? 1 : payload.Value1);
+        return (payload.Buffer, payload.Value0, readOnly ? 1 : 0);
     }
 }

@@ -72,7 +72,7 @@ internal sealed unsafe class NativeAttributeReflection : IDisposable
                         var setterReturn = setterInfo == null ? null : UnityVersionHandler.Wrap(setterInfo.ReturnType);
                         if (setterInfo == null || setterInfo.IsGeneric || setterInfo.IsInflated ||
                             setterInfo.MethodPointer == nint.Zero || setterInfo.InvokerMethod == nint.Zero ||
-                            setterInfo.Class != attributeClass || setterInfo.ParametersCount != 1 ||
+                            (nint)setterInfo.Class != attributeClass || setterInfo.ParametersCount != 1 ||
                             (setterInfo.Flags & (Il2CppMethodFlags.METHOD_ATTRIBUTE_PRIVATE |
                                 Il2CppMethodFlags.METHOD_ATTRIBUTE_FAM_AND_ASSEM |
                                 Il2CppMethodFlags.METHOD_ATTRIBUTE_FAMILY |

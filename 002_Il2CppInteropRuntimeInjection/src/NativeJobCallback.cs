@@ -48,7 +48,7 @@ namespace Il2CppInterop.Runtime.Injection
     /// </summary>
     public sealed class NativeJobCallback
     {
-        private static readonly object Gate = new();
+        internal static readonly object Gate = new();
 
         /// <summary>
         /// Keyed by delegate type and kind, so one delegate type used with both kinds gets two
@@ -65,7 +65,7 @@ namespace Il2CppInterop.Runtime.Injection
 
         private readonly FailureState failure;
 
-        private static readonly ModuleBuilder EmissionModule =
+        internal static readonly ModuleBuilder EmissionModule =
             EmissionAssembly.DefineDynamicModule("Il2CppNativeJobCallbacks");
 
         private static readonly ConstructorInfo AccessGrantConstructor = EmitAccessGrantAttribute();
@@ -449,7 +449,7 @@ namespace Il2CppInterop.Runtime.Injection
 
         // Grants the emitted assembly access to the assembly of every type in a signature,
         // recursing into element, declaring and generic argument types.
-        private static void GrantSignatureAccess(Type type, HashSet<Type> visitedTypes)
+        internal static void GrantSignatureAccess(Type type, HashSet<Type> visitedTypes)
         {
             // The visited set stops repeated walks within one signature, for example a nested type
             // reached again through its generic arguments.

@@ -32,12 +32,6 @@ public struct NativeScreenInfo
     public string Name;
 }
 
-public enum NativeJobCallbackKind
-{
-    Scheduled,
-    Animation,
-}
-
 /// <summary>
 /// Field order is the layout: the payload comes first, then the execution value.
 /// </summary>

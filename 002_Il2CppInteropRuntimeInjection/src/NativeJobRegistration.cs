@@ -333,7 +333,7 @@ public sealed class NativeJobRegistration
 			Il2CppException.RaiseExceptionIfNecessary(exception);
 			if (result == 0) throw new InvalidOperationException("Unity returned no boxed job reflection pointer.");
 			// The handle keeps the boxed result alive while its unboxed storage is read.
-			var handle = IL2CPP.il2cpp_gchandle_new(result, trackResurrection: true);
+			var handle = IL2CPP.il2cpp_gchandle_new(result, pinned: true);
 			if (handle == 0)
 				throw new InvalidOperationException("Could not retain Unity's job reflection result.");
 			try

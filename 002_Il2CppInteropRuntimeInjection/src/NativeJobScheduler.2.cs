@@ -382,7 +382,7 @@ public static class NativeJobScheduler
 				}
 			}
 			var schedule = new NativeJobSchedule(
-				parallel ? NativeJobScheduleKind.ParallelForParticleSystem : NativeJobScheduleKind.ParticleSystem,
+				parallel ? NativeJobScheduleKind.ParallelForDeferred : NativeJobScheduleKind.Particle,
 				1,
 				batchSize: batchSize,
 				additionalData: safetyHandle);
@@ -635,7 +635,7 @@ public static class NativeJobScheduler
 			// Only mode 0 replaces the batch size, making one batch cover every transform.
 			if (mode == 0)
 				batchSize = binding.GetTransformLength(transformArray);
-			return new NativeJobSchedule(readOnly ? NativeJobScheduleKind.ParallelForTransformReadOnly : NativeJobScheduleKind.ParallelForTransform, mode, batchSize: batchSize, additionalData: transformArray);
+			return new NativeJobSchedule(readOnly ? NativeJobScheduleKind.TransformReadOnly : NativeJobScheduleKind.Transform, mode, batchSize: batchSize, additionalData: transformArray);
 		}
 	}
 }

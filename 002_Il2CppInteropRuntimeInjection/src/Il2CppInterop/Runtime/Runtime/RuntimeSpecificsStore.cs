@@ -8,4 +8,6 @@ public static class RuntimeSpecificsStore
     private static readonly ConcurrentDictionary<nint, byte> Injected = new();
 
     public static bool IsInjected(nint klass) => Injected.ContainsKey(klass);
+
+    internal static void MarkInjected(nint klass) => Injected[klass] = 0;
 }

@@ -1,3 +1,4 @@
+using Il2CppInterop.Runtime.Injection;
 using Il2CppInterop.Runtime.Runtime;
 
 namespace Il2CppInterop.Runtime.Startup;
@@ -15,10 +16,11 @@ public sealed class Il2CppInteropRuntime
     private int nativeJobHolds;
     private volatile bool nativeJobsReady;
 
-    private Il2CppInteropRuntime(Version unityVersion, IDetourProvider detourProvider)
+    private Il2CppInteropRuntime(Version unityVersion, IDetourProvider detourProvider, nint classInit)
     {
         UnityVersion = unityVersion;
         DetourProvider = detourProvider;
+        ClassInitEntry = classInit;
     }
 
     public static Il2CppInteropRuntime Instance =>
@@ -27,6 +29,9 @@ public sealed class Il2CppInteropRuntime
     public Version UnityVersion { get; }
 
     public IDetourProvider DetourProvider { get; }
+
+    /// <summary>IL2CPP's Class::Init, which the host's preloader resolves in GameAssembly.</summary>
+    internal nint ClassInitEntry { get; }
 
     /// <summary>Serialises native job registration and scheduling against this runtime.</summary>
     public object NativeJobGate { get; } = new();
@@ -38,7 +43,7 @@ public sealed class Il2CppInteropRuntime
     /// Creates the runtime and makes it the current instance. A runtime that still has native
     /// holds is never replaced.
     /// </summary>
-    public static Il2CppInteropRuntime Create(Version unityVersion, IDetourProvider detourProvider)
+    public static Il2CppInteropRuntime Create(Version unityVersion, IDetourProvider detourProvider, nint classInit)
     {
         ArgumentNullException.ThrowIfNull(unityVersion);
         ArgumentNullException.ThrowIfNull(detourProvider);
@@ -46,7 +51,7 @@ public sealed class Il2CppInteropRuntime
         {
             if (instance is { } current && Volatile.Read(ref current.nativeJobHolds) != 0)
                 throw new InvalidOperationException("The current IL2CPP interop runtime is still held by native work.");
-            var runtime = new Il2CppInteropRuntime(unityVersion, detourProvider);
+            var runtime = new Il2CppInteropRuntime(unityVersion, detourProvider, classInit);
             Volatile.Write(ref instance, runtime);
             return runtime;
         }
@@ -60,6 +65,7 @@ public sealed class Il2CppInteropRuntime
             if (!ReferenceEquals(this, Volatile.Read(ref instance)))
                 throw new InvalidOperationException("A replaced IL2CPP interop runtime cannot start.");
             UnityVersionHandler.Initialize(UnityVersion);
+            InjectorHelpers.Setup();
             nativeJobsReady = true;
         }
         return this;
