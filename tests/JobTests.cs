@@ -184,6 +184,24 @@ public class JobTests
     }
 
     [Fact]
+    public void NativeCallsHoldTheRuntimeAndGiveTheHoldBackOnRefusal()
+    {
+        var runtime = Host.Start(new Version(2022, 2, 16));
+        runtime.RetainNativeJob();
+        Assert.Throws<InvalidOperationException>(() => Host.Start(new Version(2022, 2, 16)));
+        runtime.ReleaseNativeJob();
+        Assert.Throws<InvalidOperationException>(runtime.ReleaseNativeJob);
+
+        Assert.Throws<DllNotFoundException>(() => NativeArrayMemory.ReadNativeValue<Il2CppSystem.Object>(1, 16));
+        Assert.Throws<DllNotFoundException>(() =>
+            NativeArrayMemory.CreateArrayView<float, Unity.Collections.NativeArray<float>>(1, 1, 4));
+        // Both refused calls released their hold, so the runtime can be replaced; the replaced
+        // one takes no more native work.
+        Host.Start(new Version(2022, 2, 16));
+        Assert.Throws<InvalidOperationException>(runtime.RetainNativeJob);
+    }
+
+    [Fact]
     public void SharedMemoryHashesAndAlignmentsAreCheckedBeforeTheRuntime()
     {
         Assert.Equal(4234415749695766298UL, NativeSharedMemory.HashContextIdentity("Job"));
