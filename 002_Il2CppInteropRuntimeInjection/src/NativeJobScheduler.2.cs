@@ -381,6 +381,8 @@ public static class NativeJobScheduler
 					throw;
 				}
 			}
+			// A parallel particle job is a parallel-for whose count Unity reads from the particle job
+			// data, so it takes the deferred-count path with that data as its list.
 			var schedule = new NativeJobSchedule(
 				parallel ? NativeJobScheduleKind.ParallelForDeferred : NativeJobScheduleKind.Particle,
 				1,
