@@ -69,7 +69,6 @@ public static unsafe class ClassInjector
             nint klass = CreateClass(type, options.DataTypes);
             typeof(Il2CppClassPointerStore<>).MakeGenericType(type)
                 .GetField(nameof(Il2CppClassPointerStore<int>.NativeClassPtr))!.SetValue(null, klass);
-            RuntimeSpecificsStore.MarkInjected(klass);
             Registered.Add(type, klass);
         }
         if (options.LogSuccess)

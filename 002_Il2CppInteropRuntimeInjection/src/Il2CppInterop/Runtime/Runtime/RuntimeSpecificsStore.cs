@@ -1,13 +1,12 @@
-using System.Collections.Concurrent;
+using Il2CppInterop.Runtime.Injection;
 
 namespace Il2CppInterop.Runtime.Runtime;
 
-/// <summary>Records which native classes this runtime created rather than found.</summary>
 public static class RuntimeSpecificsStore
 {
-    private static readonly ConcurrentDictionary<nint, byte> Injected = new();
-
-    public static bool IsInjected(nint klass) => Injected.ContainsKey(klass);
-
-    internal static void MarkInjected(nint klass) => Injected[klass] = 0;
+    /// <summary>
+    /// Whether this runtime created the class rather than found it: every class it creates is
+    /// recorded under a type token for as long as it lives.
+    /// </summary>
+    public static bool IsInjected(nint klass) => InjectorHelpers.s_InjectedClasses.Values.Contains(klass);
 }
