@@ -446,7 +446,7 @@ public static unsafe class ClassInjector
 
     /// <summary>A Cdecl delegate type for one native signature, emitted once per signature.</summary>
     private static Type EntryType(Type returnType, Type[] parameters) =>
-        EntryTypes.GetOrAdd(returnType + "(" + string.Join(",", parameters.Select(type => type.ToString())) + ")", _ =>
+        EntryTypes.GetOrAdd(string.Join(";", parameters.Prepend(returnType).Select(type => type.AssemblyQualifiedName ?? type.ToString())), _ =>
         {
             lock (EntryModule)
             {
