@@ -89,7 +89,7 @@ internal sealed class NativeJobPayloadPlan
         throw new NotSupportedException($"{owner}.{field.Name} holds a managed reference with no native job projection.");
     }
 
-    internal static bool ContainsReferences(Type type) =>
+    private static bool ContainsReferences(Type type) =>
         (bool)typeof(RuntimeHelpers).GetMethod(nameof(RuntimeHelpers.IsReferenceOrContainsReferences))!
             .MakeGenericMethod(type).Invoke(null, null)!;
 }

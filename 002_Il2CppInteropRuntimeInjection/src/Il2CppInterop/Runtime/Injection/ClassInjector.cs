@@ -31,7 +31,7 @@ public sealed class RegisterTypeOptions
 public static unsafe class ClassInjector
 {
     private static readonly object Gate = new();
-    private static readonly Dictionary<Type, nint> Registered = new();
+    private static readonly HashSet<Type> Registered = new();
 
     /// <summary>Where each injected class keeps the handle of an instance's managed object.</summary>
     internal static readonly ConcurrentDictionary<nint, int> HandleSlots = new();
@@ -61,7 +61,7 @@ public static unsafe class ClassInjector
             throw new ArgumentException("Only closed, concrete IL2CPP object types with an IntPtr constructor can be injected.", nameof(type));
         lock (Gate)
         {
-            if (Registered.ContainsKey(type))
+            if (Registered.Contains(type))
                 return;
             RequireLayouts();
             InjectorHelpers.Setup();
@@ -69,7 +69,7 @@ public static unsafe class ClassInjector
             nint klass = CreateClass(type, options.DataTypes);
             typeof(Il2CppClassPointerStore<>).MakeGenericType(type)
                 .GetField(nameof(Il2CppClassPointerStore<int>.NativeClassPtr))!.SetValue(null, klass);
-            Registered.Add(type, klass);
+            Registered.Add(type);
         }
         if (options.LogSuccess)
             Logger.Instance.LogInformation("Registered {Type} in IL2CPP", type);
