@@ -1,4 +1,5 @@
 using Il2CppInterop.Common;
+using Il2CppInterop.Runtime.Runtime;
 using Il2CppInterop.Runtime.Runtime.VersionSpecific.MethodInfo;
 using System;
 using System.Collections.Generic;
@@ -14,6 +15,64 @@ internal sealed class NativeAnimationCall : IDisposable
     private IntPtr name;
     private bool disposed;
     private readonly List<IntPtr> allocations = [];
+
+    /// <summary>
+    /// A static IL2CPP method over the engine internal call of that name, invoked through the
+    /// native invoker of its signature. Parameters marked Storage are passed by reference.
+    /// </summary>
+    internal unsafe NativeAnimationCall(
+        string name,
+        IntPtr owner,
+        Signature signature,
+        IntPtr result,
+        params (IntPtr Class, bool Storage)[] parameters)
+    {
+        // Everything is checked before the first allocation, so a refused call has nothing to free.
+        ValidateSignature(signature, result, parameters);
+        if (owner == IntPtr.Zero ||
+            UnityVersionHandler.methodInfoStructHandler is not NativeMethodInfoStructHandler_29_1)
+        {
+            throw new NotSupportedException("Native animation calls require an owner and the metadata 29 method layout.");
+        }
+
+        var invoker = Invokers.Resolve(signature);
+        var target = IL2CPP.il2cpp_resolve_icall(name);
+        if (target == IntPtr.Zero)
+        {
+            throw new NotSupportedException($"Unity has no internal call {name}.");
+        }
+
+        try
+        {
+            this.name = Marshal.StringToCoTaskMemUTF8(name);
+            var types = (Il2CppTypeStruct**)Marshal.AllocHGlobal(Math.Max(parameters.Length, 1) * IntPtr.Size);
+            allocations.Add((IntPtr)types);
+            for (var index = 0; index < parameters.Length; index++)
+            {
+                var klass = UnityVersionHandler.Wrap((Il2CppClass*)parameters[index].Class)!;
+                types[index] = (parameters[index].Storage ? klass.ThisArg : klass.ByValArg)!.TypePointer;
+            }
+
+            var info = (NativeMethodInfoStructHandler_29_1.Il2CppMethodInfo_29_1*)Marshal.AllocHGlobal(
+                sizeof(NativeMethodInfoStructHandler_29_1.Il2CppMethodInfo_29_1));
+            *info = default;
+            info->methodPointer = info->virtualMethodPointer = target;
+            info->invoker_method = invoker;
+            info->name = this.name;
+            info->klass = (Il2CppClass*)owner;
+            info->return_type = UnityVersionHandler.Wrap((Il2CppClass*)result)!.ByValArg!.TypePointer;
+            info->parameters = types;
+            info->parameters_count = (byte)parameters.Length;
+            info->flags = Il2CppMethodFlags.METHOD_ATTRIBUTE_PUBLIC | Il2CppMethodFlags.METHOD_ATTRIBUTE_STATIC;
+            info->slot = ushort.MaxValue;
+            method = UnityVersionHandler.Wrap((Il2CppMethodInfo*)info);
+        }
+        catch
+        {
+            Dispose();
+            throw;
+        }
+    }
 
     internal unsafe IntPtr Invoke(void** arguments, out IntPtr exception)
     {

@@ -132,7 +132,7 @@ public static partial class NativeAnimationCalls {
                     (stream, true), (reference, false), (reference, false), (integer, false), (Il2CppClassPointerStore<bool>.NativeClassPtr, false),
                 } : new (nint Type, bool Pointer)[] { (stream, true), (reference, false), (reference, false), (integer, false) };
                 var created = new NativeAnimationCall("UnityEngine.Animations." + method, stream,
-                    masked ? NativeAnimationCall.Signature.VoidReferenceReferenceReferenceIntBool : NativeAnimationCall.Signature.VoidReferenceReferenceReferenceInt,
+                    masked ? NativeAnimationCall.Signature.VoidReferencePointersIntBool : NativeAnimationCall.Signature.VoidReferencePointersInt,
                     Il2CppClassPointerStore<Il2CppSystem.Void>.NativeClassPtr, calling);
                 calls[(int)operation] = created;
                 return created;
