@@ -14,6 +14,9 @@ Step("create the runtime for Unity 2022.2.16", () =>
 });
 Step("start the runtime", () => $"native jobs ready: {Il2CppInteropRuntime.Instance.Start().NativeJobsReady}");
 
+// The preloader's bootstrap window query; none exists here, so each publication gets 0.
+Step("publish the NavMesh types", () => Published(() => NativeNavMeshRegistration.PublishDuringBootstrap(0)));
+
 NativeJobRegistration? registration = null;
 Step("register a job callback", () =>
 {
@@ -29,6 +32,12 @@ Step("schedule the job and complete it", () =>
 
 static void Count(ref Counter payload, nint additional, nint patches, ref JobRanges ranges, int index) =>
     Interlocked.Add(ref payload.Total, payload.Step);
+
+static string Published(Action publish)
+{
+    publish();
+    return "published";
+}
 
 static void Step(string name, Func<string> action)
 {

@@ -41,6 +41,58 @@ internal static unsafe class NativeNavMeshBuilderMethods
         return RequireType(IL2CPP.il2cpp_class_get_type(RequireType(klass)));
     }
 
+    /// <summary>
+    /// Gives NavMeshBuilder its static internal calls over the adapter's table: each call that
+    /// passes values by reference follows the one that passes them by value.
+    /// </summary>
+    internal static void Attach(NativeNavMeshDataMetadata owner)
+    {
+        var descriptors = new Descriptors
+        {
+            owner = owner,
+            current = GetBinding(Il2CppInteropRuntime.Instance),
+            klass = UnityVersionHandler.Wrap((Il2CppClass*)RequireType(owner.Builder)),
+            integer = RequireType(Il2CppClassPointerStore<int>.NativeClassPtr),
+            boolean = RequireType(Il2CppClassPointerStore<bool>.NativeClassPtr),
+            obj = RequireType(Il2CppClassPointerStore<Il2CppSystem.Object>.NativeClassPtr),
+            bounds = Core("Bounds"),
+            transform = Core("Transform"),
+            geometry = RequireType(owner.CollectGeometry),
+            markupArray = RequireType(IL2CPP.il2cpp_array_class_get(RequireType(owner.Markup), 1)),
+            data = RequireType(owner.Data),
+            settings = RequireType(owner.Settings),
+        };
+        descriptors.table = (Il2CppMethodInfo**)owner.Allocate(descriptors.current!.Entries.Length * IntPtr.Size);
+        var sources = RequireType(IL2CPP.il2cpp_array_class_get(RequireType(owner.Source), 1));
+        var operation = Core("AsyncOperation");
+        Add(ref descriptors, 0, "CollectSourcesInternal", sources, Collect(false, ref descriptors));
+        Add(ref descriptors, 1, "CollectSourcesInternal_Injected", sources, Collect(true, ref descriptors));
+        Add(ref descriptors, 2, "UpdateNavMeshDataListInternal", descriptors.boolean, Update(false, ref descriptors));
+        Add(ref descriptors, 3, "UpdateNavMeshDataListInternal_Injected", descriptors.boolean, Update(true, ref descriptors));
+        Add(ref descriptors, 4, "Cancel", RequireType(Il2CppClassPointerStore<Il2CppSystem.Void>.NativeClassPtr),
+            [new("data", descriptors.data)]);
+        Add(ref descriptors, 5, "UpdateNavMeshDataAsyncListInternal", operation, Update(false, ref descriptors));
+        Add(ref descriptors, 6, "UpdateNavMeshDataAsyncListInternal_Injected", operation, Update(true, ref descriptors));
+        var klass = (NativeClassStructHandler_29_1.Il2CppClass_29_1*)descriptors.klass!.Pointer;
+        klass->methods = descriptors.table;
+        klass->method_count = (ushort)descriptors.current!.Entries.Length;
+    }
+
+    private static void Add(ref Descriptors descriptors, int index, string name, IntPtr result, Parameter[] parameters)
+    {
+        var owner = descriptors.owner!;
+        var (method, invoker) = descriptors.current!.Entries[index];
+        var types = Array.ConvertAll(parameters, parameter => parameter.ByRef
+            ? ClassInjector.ParameterType(parameter.Type, true, 0, owner.Allocate)
+            : NativeType(parameter.Type));
+        var record = ClassInjector.CreateMethod(descriptors.klass!.ClassPointer, owner.String(name),
+            Il2CppMethodFlags.METHOD_ATTRIBUTE_PRIVATE | Il2CppMethodFlags.METHOD_ATTRIBUTE_STATIC |
+            Il2CppMethodFlags.METHOD_ATTRIBUTE_HIDE_BY_SIG, NativeType(result), types, method, invoker, 0, owner.Allocate);
+        descriptors.table[index] = (Il2CppMethodInfo*)record;
+        owner.MethodParameters.Add(new NativeMethodParameterReflection.Entry((IntPtr)record,
+            Array.ConvertAll(parameters, parameter => parameter.Name)));
+    }
+
     private static Binding GetBinding(Il2CppInteropRuntime runtime)
     {
         var domain = IL2CPP.il2cpp_domain_get();

@@ -108,6 +108,47 @@ internal static class NativeNavMeshSettingsMethods
 {
 	private static Binding? binding;
 
+	/// <summary>
+	/// Gives NavMeshBuildSettings a getter and setter per field, in field order, then its
+	/// validation report methods, and NavMeshBuildDebugSettings its flags, over the adapter's tables.
+	/// </summary>
+	internal static void Attach(NativeNavMeshDataMetadata metadata)
+	{
+		Binding current = GetBinding(Il2CppInteropRuntime.Instance);
+		nint settings = RequireOwner(metadata.Settings, "NavMeshBuildSettings").Pointer;
+		nint debug = RequireOwner(metadata.DebugSettings, "NavMeshBuildDebugSettings").Pointer;
+		nint integer = RequireType(Il2CppClassPointerStore<int>.NativeClassPtr);
+		nint single = RequireType(Il2CppClassPointerStore<float>.NativeClassPtr);
+		nint boolean = RequireType(Il2CppClassPointerStore<bool>.NativeClassPtr);
+		nint empty = RequireType(Il2CppClassPointerStore<Il2CppSystem.Void>.NativeClassPtr);
+		nint bounds = RequireType(IL2CPP.GetIl2CppClass("UnityEngine.CoreModule.dll", "UnityEngine", "Bounds"));
+		nint report = RequireType(IL2CPP.il2cpp_array_class_get(RequireType(Il2CppClassPointerStore<string>.NativeClassPtr), 1));
+		const Il2CppMethodFlags internalCall = Il2CppMethodFlags.METHOD_ATTRIBUTE_PRIVATE | Il2CppMethodFlags.METHOD_ATTRIBUTE_STATIC |
+			Il2CppMethodFlags.METHOD_ATTRIBUTE_HIDE_BY_SIG;
+		(string, nint, bool)[] Signature(params Parameter[] parameters) =>
+			Array.ConvertAll(parameters, parameter => (parameter.Name, parameter.Class, parameter.ByRef));
+		metadata.AttachMembers(settings, "NavMeshBuildSettings", Entries(current.Settings),
+			[
+				("agentTypeID", integer), ("agentRadius", single), ("agentHeight", single), ("agentSlope", single),
+				("agentClimb", single), ("ledgeDropHeight", single), ("maxJumpAcrossDistance", single),
+				("minRegionArea", single), ("overrideVoxelSize", boolean), ("voxelSize", single),
+				("overrideTileSize", boolean), ("tileSize", integer), ("buildHeightMesh", boolean),
+				("maxJobWorkers", RequireType(Il2CppClassPointerStore<uint>.NativeClassPtr)),
+				("preserveTilesOutsideBounds", boolean), ("debug", debug)
+			], empty,
+			("ValidationReport", Il2CppMethodFlags.METHOD_ATTRIBUTE_PUBLIC | Il2CppMethodFlags.METHOD_ATTRIBUTE_HIDE_BY_SIG, report,
+				Signature(new Parameter("buildBounds", bounds))),
+			("InternalValidationReport", internalCall, report,
+				Signature(new Parameter("buildSettings", settings), new Parameter("buildBounds", bounds))),
+			("InternalValidationReport_Injected", internalCall, report,
+				Signature(new Parameter("buildSettings", settings, true), new Parameter("buildBounds", bounds, true))));
+		metadata.AttachMembers(debug, "NavMeshBuildDebugSettings", Entries(current.Debug),
+			[("flags", RequireType(metadata.DebugFlags))], empty);
+	}
+
+	private static (nint, nint, nint)[] Entries(Entry[] entries) =>
+		Array.ConvertAll(entries, entry => (entry.Method, entry.Invoker, entry.Virtual));
+
 	private static unsafe INativeClassStruct RequireOwner(nint pointer, string name)
 	{
 		if (pointer == nint.Zero || IL2CPP.il2cpp_class_get_name_(pointer) != name ||

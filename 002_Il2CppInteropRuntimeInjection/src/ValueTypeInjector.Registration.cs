@@ -42,11 +42,9 @@ public static partial class ValueTypeInjector
                 throw new NotSupportedException("The native System.ValueType class is unavailable.");
             InjectorHelpers.InitializeClass((Il2CppClass*)parentPointer);
             InjectorHelpers.EnablePreparedTypeHandleResolution();
-            var klass = ClassInjector.DeriveClass(parentPointer, layout.Type, Allocate, String);
-            klass->instance_size = klass->actualSize = (uint)(sizeof(Il2CppObject) + layout.Size);
-            klass->stack_slot_size = (uint)layout.Size;
-            klass->element_size = 0;
-            klass->minimumAlignment = (byte)layout.Alignment;
+            var klass = ClassInjector.DeriveClass(parentPointer, layout.Type.Name, layout.Type.Namespace ?? "",
+                (Il2CppClassAttributes)(uint)layout.Type.Attributes, Allocate, String);
+            ClassInjector.SetValueLayout(klass, layout.Size, layout.Alignment);
             klass->packingSize = (byte)layout.Packing;
             klass->_bitfield0 = NativeClassStructHandler_29_1.Il2CppClass_29_1.Bitfield0.initialized_and_no_error |
                                 NativeClassStructHandler_29_1.Il2CppClass_29_1.Bitfield0.initialized;
@@ -56,33 +54,16 @@ public static partial class ValueTypeInjector
 
             var token = InjectorHelpers.CreateClassToken((nint)klass);
             _tokens.Add(token);
-            klass->byval_arg = new NativeTypeStructHandler_27_0.Il2CppType_27_0
-            {
-                data = (nint)token,
-                type = Il2CppTypeEnum.IL2CPP_TYPE_VALUETYPE,
-                mods = NativeTypeStructHandler_27_0.Il2CppType_27_0.Modifiers.valuetype,
-            };
-            klass->this_arg = klass->byval_arg;
-            klass->this_arg.mods |= NativeTypeStructHandler_27_0.Il2CppType_27_0.Modifiers.byref;
+            ClassInjector.SetPreparedType(klass, token, valueType: true);
 
-            var fieldSize = UnityVersionHandler.FieldInfoSize();
-            klass->field_count = (ushort)layout.Fields.Count;
-            klass->fields = (Il2CppFieldInfo*)Allocate(layout.Fields.Count * fieldSize);
+            var fields = ClassInjector.AttachFields(klass, layout.Fields.Select((field, i) => (field.Field.Name, fieldClasses[i],
+                sizeof(Il2CppObject) + field.Offset,
+                (ushort)((ushort)(field.Field.Attributes & FieldAttributes.FieldAccessMask) |
+                         (field.Field.IsNotSerialized ? FieldAttributeNotSerialized : 0)))).ToArray(), Allocate, String);
             for (var i = 0; i < layout.Fields.Count; i++)
             {
-                var field = (NativeFieldInfoStructHandler_24_0.Il2CppFieldInfo_24_0*)((byte*)klass->fields + i * fieldSize);
-                var managed = layout.Fields[i].Field;
-                // A field's attributes live in its own copy of the field type.
-                var fieldType = (NativeTypeStructHandler_27_0.Il2CppType_27_0*)Allocate(sizeof(NativeTypeStructHandler_27_0.Il2CppType_27_0));
-                *fieldType = *(NativeTypeStructHandler_27_0.Il2CppType_27_0*)IL2CPP.il2cpp_class_get_type(fieldClasses[i]);
-                fieldType->attrs = (ushort)((ushort)(managed.Attributes & FieldAttributes.FieldAccessMask) |
-                                            (managed.IsNotSerialized ? FieldAttributeNotSerialized : 0));
-                field->name = String(managed.Name);
-                field->type = (Il2CppTypeStruct*)fieldType;
-                field->parent = (Il2CppClass*)klass;
-                field->offset = sizeof(Il2CppObject) + layout.Fields[i].Offset;
-                ValueTypeAttributes.AddField((nint)field, plan.FieldAttributes[i]);
-                _fields.Add((nint)field);
+                ValueTypeAttributes.AddField((nint)(fields + i), plan.FieldAttributes[i]);
+                _fields.Add((nint)(fields + i));
             }
             ValueTypeAttributes.AddClass((nint)klass, plan.Attributes);
             _classes.Add((nint)klass);

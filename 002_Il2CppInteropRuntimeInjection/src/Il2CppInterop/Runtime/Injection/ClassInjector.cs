@@ -8,6 +8,7 @@ using Il2CppInterop.Common;
 using Il2CppInterop.Runtime.InteropTypes;
 using Il2CppInterop.Runtime.Runtime;
 using Il2CppInterop.Runtime.Runtime.VersionSpecific.Class;
+using Il2CppInterop.Runtime.Runtime.VersionSpecific.FieldInfo;
 using Il2CppInterop.Runtime.Runtime.VersionSpecific.MethodInfo;
 using Il2CppInterop.Runtime.Runtime.VersionSpecific.Type;
 using Microsoft.Extensions.Logging;
@@ -119,7 +120,7 @@ public static unsafe class ClassInjector
             throw new NotSupportedException($"The base of {type} cannot be derived from natively.");
 
         var source = (NativeClassStructHandler_29_1.Il2CppClass_29_1*)parentPointer;
-        var klass = DeriveClass(parentPointer, type, Allocate, Utf8);
+        var klass = DeriveClass(parentPointer, type.Name, type.Namespace ?? "", (Il2CppClassAttributes)(uint)type.Attributes, Allocate, Utf8);
         // An injected parent already has the slot; otherwise it follows the parent's fields.
         int slot = HandleSlots.TryGetValue(parentPointer, out int inherited) ? inherited : (int)((source->instance_size + 7) & ~7u);
         klass->instance_size = klass->actualSize = (uint)Math.Max(slot + nint.Size, source->instance_size);
@@ -130,11 +131,7 @@ public static unsafe class ClassInjector
                             NativeClassStructHandler_29_1.Il2CppClass_29_1.Bitfield1.has_finalize |
                             NativeClassStructHandler_29_1.Il2CppClass_29_1.Bitfield1.is_vtable_initialized;
 
-        long token = InjectorHelpers.CreateClassToken((nint)klass);
-        klass->byval_arg = new NativeTypeStructHandler_27_0.Il2CppType_27_0
-        { data = (nint)token, type = Il2CppTypeEnum.IL2CPP_TYPE_CLASS };
-        klass->this_arg = klass->byval_arg;
-        klass->this_arg.mods = NativeTypeStructHandler_27_0.Il2CppType_27_0.Modifiers.byref;
+        SetPreparedType(klass, InjectorHelpers.CreateClassToken((nint)klass), valueType: false);
 
         var managed = type.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.DeclaredOnly)
             .Where(method => !method.IsSpecialName && !method.IsGenericMethodDefinition).ToArray();
@@ -163,8 +160,8 @@ public static unsafe class ClassInjector
     /// to the parent alone is reset, and the names, flags and hierarchy become the type's. Callers
     /// add the type data, fields or methods and the initialized state.
     /// </summary>
-    internal static NativeClassStructHandler_29_1.Il2CppClass_29_1* DeriveClass(nint parentPointer, Type type,
-        Func<int, nint> allocate, Func<string, nint> utf8)
+    internal static NativeClassStructHandler_29_1.Il2CppClass_29_1* DeriveClass(nint parentPointer, string name,
+        string namespaze, Il2CppClassAttributes flags, Func<int, nint> allocate, Func<string, nint> utf8)
     {
         var parent = UnityVersionHandler.Wrap((Il2CppClass*)parentPointer)!;
         var source = (NativeClassStructHandler_29_1.Il2CppClass_29_1*)parentPointer;
@@ -173,8 +170,8 @@ public static unsafe class ClassInjector
         *klass = *source;
         Buffer.MemoryCopy((void*)parent.VTable, klass + 1, parent.VtableCount * sizeof(VirtualInvokeData),
             parent.VtableCount * sizeof(VirtualInvokeData));
-        klass->name = utf8(type.Name);
-        klass->namespaze = utf8(type.Namespace ?? "");
+        klass->name = utf8(name);
+        klass->namespaze = utf8(namespaze);
         klass->parent = (Il2CppClass*)source;
         klass->klass = klass->castClass = klass->element_class = (Il2CppClass*)klass;
         klass->declaringType = null;
@@ -200,7 +197,7 @@ public static unsafe class ClassInjector
         klass->cctor_finished_or_no_cctor = 1;
         klass->cctor_thread = 0;
         klass->token = 0;
-        klass->flags = (Il2CppClassAttributes)(uint)type.Attributes;
+        klass->flags = flags;
         klass->typeHierarchyDepth = (byte)(source->typeHierarchyDepth + 1);
         klass->typeHierarchy = (Il2CppClass**)allocate(klass->typeHierarchyDepth * sizeof(nint));
         for (int i = 0; i < source->typeHierarchyDepth; i++)
@@ -210,27 +207,106 @@ public static unsafe class ClassInjector
     }
 
     /// <summary>
+    /// The type data of a prepared class: a negative token, which the type-handle hook resolves,
+    /// by value and as the by-reference this type.
+    /// </summary>
+    internal static void SetPreparedType(NativeClassStructHandler_29_1.Il2CppClass_29_1* klass, long token, bool valueType)
+    {
+        klass->byval_arg = new NativeTypeStructHandler_27_0.Il2CppType_27_0
+        {
+            data = (nint)token,
+            type = valueType ? Il2CppTypeEnum.IL2CPP_TYPE_VALUETYPE : Il2CppTypeEnum.IL2CPP_TYPE_CLASS,
+            mods = valueType ? NativeTypeStructHandler_27_0.Il2CppType_27_0.Modifiers.valuetype : 0,
+        };
+        klass->this_arg = klass->byval_arg;
+        klass->this_arg.mods |= NativeTypeStructHandler_27_0.Il2CppType_27_0.Modifiers.byref;
+    }
+
+    /// <summary>The sizes of a value class whose unboxed value takes size bytes.</summary>
+    internal static void SetValueLayout(NativeClassStructHandler_29_1.Il2CppClass_29_1* klass, int size, int alignment)
+    {
+        klass->instance_size = klass->actualSize = (uint)(sizeof(Il2CppObject) + size);
+        klass->stack_slot_size = (uint)size;
+        klass->element_size = 0;
+        klass->minimumAlignment = (byte)alignment;
+    }
+
+    /// <summary>
+    /// The fields of a prepared class, at offsets that include the object header. A field's
+    /// attributes live in its own copy of its class's type.
+    /// </summary>
+    internal static NativeFieldInfoStructHandler_24_0.Il2CppFieldInfo_24_0* AttachFields(
+        NativeClassStructHandler_29_1.Il2CppClass_29_1* klass, (string Name, nint Class, int Offset, ushort Attributes)[] fields,
+        Func<int, nint> allocate, Func<string, nint> utf8)
+    {
+        var native = (NativeFieldInfoStructHandler_24_0.Il2CppFieldInfo_24_0*)allocate(
+            Math.Max(fields.Length, 1) * sizeof(NativeFieldInfoStructHandler_24_0.Il2CppFieldInfo_24_0));
+        for (int i = 0; i < fields.Length; i++)
+        {
+            native[i].name = utf8(fields[i].Name);
+            native[i].type = (Il2CppTypeStruct*)ParameterType(fields[i].Class, false, fields[i].Attributes, allocate);
+            native[i].parent = (Il2CppClass*)klass;
+            native[i].offset = fields[i].Offset;
+        }
+        klass->fields = (Il2CppFieldInfo*)native;
+        klass->field_count = (ushort)fields.Length;
+        return native;
+    }
+
+    /// <summary>
+    /// The type of a signature entry of class klass: its own by-value type, or a copy that carries
+    /// by-reference or parameter and field attributes.
+    /// </summary>
+    internal static nint ParameterType(nint klass, bool byRef, ushort attributes, Func<int, nint> allocate)
+    {
+        if (klass == 0)
+            throw new NotSupportedException("A prepared signature type is unavailable.");
+        nint byValue = IL2CPP.il2cpp_class_get_type(klass);
+        if (!byRef && attributes == 0)
+            return byValue;
+        var copy = (NativeTypeStructHandler_27_0.Il2CppType_27_0*)allocate(sizeof(NativeTypeStructHandler_27_0.Il2CppType_27_0));
+        *copy = *(NativeTypeStructHandler_27_0.Il2CppType_27_0*)byValue;
+        copy->attrs = attributes;
+        if (byRef)
+            copy->mods |= NativeTypeStructHandler_27_0.Il2CppType_27_0.Modifiers.byref;
+        return (nint)copy;
+    }
+
+    /// <summary>
+    /// A method record over native code, outside any vtable. A non-virtual record is reached
+    /// through its method pointer by virtual calls too.
+    /// </summary>
+    internal static NativeMethodInfoStructHandler_29_1.Il2CppMethodInfo_29_1* CreateMethod(Il2CppClass* owner, nint name,
+        Il2CppMethodFlags flags, nint returnType, nint[] parameters, nint method, nint invoker, nint virtualMethod,
+        Func<int, nint> allocate)
+    {
+        var record = (NativeMethodInfoStructHandler_29_1.Il2CppMethodInfo_29_1*)allocate(
+            sizeof(NativeMethodInfoStructHandler_29_1.Il2CppMethodInfo_29_1));
+        record->methodPointer = method;
+        record->virtualMethodPointer = virtualMethod != 0 ? virtualMethod : method;
+        record->invoker_method = invoker;
+        record->name = name;
+        record->klass = owner;
+        record->return_type = (Il2CppTypeStruct*)returnType;
+        record->parameters = (Il2CppTypeStruct**)allocate(Math.Max(parameters.Length, 1) * sizeof(nint));
+        for (int i = 0; i < parameters.Length; i++)
+            record->parameters[i] = (Il2CppTypeStruct*)parameters[i];
+        record->parameters_count = (byte)parameters.Length;
+        record->flags = flags;
+        record->slot = ushort.MaxValue;
+        return record;
+    }
+
+    /// <summary>
     /// A method record for an injected entry; it is not virtual, so it has no vtable slot.
     /// </summary>
     internal static Il2CppMethodInfo* CreateMethod(Il2CppClass* owner, MethodInfo managed, nint entry,
-        IReadOnlyDictionary<Type, nint>? dataTypes)
-    {
-        var parameters = managed.GetParameters();
-        var method = (NativeMethodInfoStructHandler_29_1.Il2CppMethodInfo_29_1*)Allocate(
-            sizeof(NativeMethodInfoStructHandler_29_1.Il2CppMethodInfo_29_1));
-        method->methodPointer = method->virtualMethodPointer = entry;
-        method->invoker_method = Marshal.GetFunctionPointerForDelegate(GetOrCreateInvoker(managed));
-        method->name = Utf8(managed.Name);
-        method->klass = owner;
-        method->return_type = SignatureType(managed.ReturnType, dataTypes);
-        method->parameters = (Il2CppTypeStruct**)Allocate(Math.Max(parameters.Length, 1) * sizeof(nint));
-        for (int i = 0; i < parameters.Length; i++)
-            method->parameters[i] = SignatureType(parameters[i].ParameterType, dataTypes);
-        method->parameters_count = (byte)parameters.Length;
-        method->flags = Il2CppMethodFlags.METHOD_ATTRIBUTE_PUBLIC | Il2CppMethodFlags.METHOD_ATTRIBUTE_HIDE_BY_SIG;
-        method->slot = ushort.MaxValue;
-        return (Il2CppMethodInfo*)method;
-    }
+        IReadOnlyDictionary<Type, nint>? dataTypes) =>
+        (Il2CppMethodInfo*)CreateMethod(owner, Utf8(managed.Name),
+            Il2CppMethodFlags.METHOD_ATTRIBUTE_PUBLIC | Il2CppMethodFlags.METHOD_ATTRIBUTE_HIDE_BY_SIG,
+            (nint)SignatureType(managed.ReturnType, dataTypes),
+            managed.GetParameters().Select(parameter => (nint)SignatureType(parameter.ParameterType, dataTypes)).ToArray(),
+            entry, Marshal.GetFunctionPointerForDelegate(GetOrCreateInvoker(managed)), 0, Allocate);
 
     /// <summary>
     /// The native type of a signature entry: the data class given for a value type, or the class
@@ -243,13 +319,7 @@ public static unsafe class ClassInjector
             : Il2CppClassPointerStore.GetNativeClassPointer(element);
         if (klass == 0)
             throw new NotSupportedException($"{element} has no IL2CPP class for an injected signature.");
-        var byValue = (NativeTypeStructHandler_27_0.Il2CppType_27_0*)IL2CPP.il2cpp_class_get_type(klass);
-        if (!type.IsByRef)
-            return (Il2CppTypeStruct*)byValue;
-        var byReference = (NativeTypeStructHandler_27_0.Il2CppType_27_0*)Allocate(sizeof(NativeTypeStructHandler_27_0.Il2CppType_27_0));
-        *byReference = *byValue;
-        byReference->mods |= NativeTypeStructHandler_27_0.Il2CppType_27_0.Modifiers.byref;
-        return (Il2CppTypeStruct*)byReference;
+        return (Il2CppTypeStruct*)ParameterType(klass, type.IsByRef, 0, Allocate);
     }
 
     /// <summary>Replaces the inherited Finalize slot with one that first releases the managed object.</summary>
