@@ -16,6 +16,7 @@ Step("start the runtime", () => $"native jobs ready: {Il2CppInteropRuntime.Insta
 
 // The preloader's bootstrap window query; none exists here, so each publication gets 0.
 Step("publish the NavMesh types", () => Published(() => NativeNavMeshRegistration.PublishDuringBootstrap(0)));
+Step("publish the video types", () => Published(() => NativeVideoRegistration.PublishDuringBootstrap(0)));
 
 NativeJobRegistration? registration = null;
 Step("register a job callback", () =>

@@ -23,4 +23,15 @@ public class PublicationTests
         Assert.Throws<DllNotFoundException>(() => NativeNavMeshDataMethods.ValidateEnvironment(runtime));
         Assert.Throws<InvalidOperationException>(runtime.ReleaseNativeJob);
     }
+
+    [Fact]
+    public void VideoPublicationRefusesThisHostAndKnowsNoCallbackClass()
+    {
+        Host.Start(new Version(2022, 2, 16));
+
+        Assert.Throws<PlatformNotSupportedException>(() => NativeVideoRegistration.PublishDuringBootstrap(0));
+        Assert.Throws<InvalidOperationException>(() => NativeVideoRegistration.RequirePublishedClass("UnityEngineInternal.Video.VideoPlayback"));
+        Assert.Null(NativeVideoPlaybackMetadata.GetCallbackTarget(1, typeof(object).GetMethod(nameof(ToString))!, 1));
+        Assert.Throws<DllNotFoundException>(() => new NativeVideoPlaybackMetadata());
+    }
 }

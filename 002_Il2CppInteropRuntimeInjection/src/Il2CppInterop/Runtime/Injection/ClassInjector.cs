@@ -138,36 +138,45 @@ public static unsafe class ClassInjector
         klass->methods = (Il2CppMethodInfo**)Allocate(Math.Max(managed.Length, 1) * sizeof(nint));
         klass->method_count = (ushort)managed.Length;
         for (int i = 0; i < managed.Length; i++)
-        {
-            var abi = new NativeCallbackAbi(managed[i], hasThis: true);
-            var target = managed[i].DeclaringType!;
-            nint entry = EmitEntry($"{type.FullName}.{managed[i].Name}", managed[i], abi, il =>
-            {
-                il.Emit(OpCodes.Ldarg, (short)abi.ReceiverIndex);
-                il.Emit(OpCodes.Call, typeof(ClassInjectorBase).GetMethod(nameof(ClassInjectorBase.GetMonoObjectFromIl2CppPointer))!);
-                il.Emit(OpCodes.Castclass, target);
-            });
-            klass->methods[i] = CreateMethod((Il2CppClass*)klass, managed[i], entry, dataTypes);
-        }
+            klass->methods[i] = CreateInjectedMethod((Il2CppClass*)klass, managed[i], dataTypes);
         OverrideFinalize(klass, parent.VtableCount);
         HandleSlots[(nint)klass] = slot;
         return (nint)klass;
     }
 
     /// <summary>
+    /// A method record for an instance method of an injected type, behind an emitted entry that
+    /// calls it on the managed object bound to the native receiver.
+    /// </summary>
+    internal static Il2CppMethodInfo* CreateInjectedMethod(Il2CppClass* owner, MethodInfo managed, IReadOnlyDictionary<Type, nint>? dataTypes)
+    {
+        var abi = new NativeCallbackAbi(managed, hasThis: true);
+        var target = managed.DeclaringType!;
+        nint entry = EmitEntry($"{target.FullName}.{managed.Name}", managed, abi, il =>
+        {
+            il.Emit(OpCodes.Ldarg, (short)abi.ReceiverIndex);
+            il.Emit(OpCodes.Call, typeof(ClassInjectorBase).GetMethod(nameof(ClassInjectorBase.GetMonoObjectFromIl2CppPointer))!);
+            il.Emit(OpCodes.Castclass, target);
+        });
+        return CreateMethod(owner, managed, entry, dataTypes);
+    }
+
+    /// <summary>
     /// A new class record derived from an initialized parent: the parent's record and vtable are
     /// copied, so its sizes, GC descriptor, image and interface offsets carry over; what belongs
     /// to the parent alone is reset, and the names, flags and hierarchy become the type's. Callers
-    /// add the type data, fields or methods and the initialized state.
+    /// add the type data, fields or methods and the initialized state, and fill the addedSlots
+    /// vtable slots that follow the parent's.
     /// </summary>
     internal static NativeClassStructHandler_29_1.Il2CppClass_29_1* DeriveClass(nint parentPointer, string name,
-        string namespaze, Il2CppClassAttributes flags, Func<int, nint> allocate, Func<string, nint> utf8)
+        string namespaze, Il2CppClassAttributes flags, Func<int, nint> allocate, Func<string, nint> utf8, int addedSlots = 0)
     {
         var parent = UnityVersionHandler.Wrap((Il2CppClass*)parentPointer)!;
         var source = (NativeClassStructHandler_29_1.Il2CppClass_29_1*)parentPointer;
         var klass = (NativeClassStructHandler_29_1.Il2CppClass_29_1*)allocate(
-            sizeof(NativeClassStructHandler_29_1.Il2CppClass_29_1) + parent.VtableCount * sizeof(VirtualInvokeData));
+            sizeof(NativeClassStructHandler_29_1.Il2CppClass_29_1) + (parent.VtableCount + addedSlots) * sizeof(VirtualInvokeData));
         *klass = *source;
+        klass->vtable_count = (ushort)(parent.VtableCount + addedSlots);
         Buffer.MemoryCopy((void*)parent.VTable, klass + 1, parent.VtableCount * sizeof(VirtualInvokeData),
             parent.VtableCount * sizeof(VirtualInvokeData));
         klass->name = utf8(name);
@@ -274,14 +283,15 @@ public static unsafe class ClassInjector
 
     /// <summary>
     /// A method record over native code, outside any vtable. A non-virtual record is reached
-    /// through its method pointer by virtual calls too.
+    /// through its method pointer by virtual calls too. trailingBytes more are allocated after the
+    /// record for callers whose native code reads data that follows it.
     /// </summary>
     internal static NativeMethodInfoStructHandler_29_1.Il2CppMethodInfo_29_1* CreateMethod(Il2CppClass* owner, nint name,
         Il2CppMethodFlags flags, nint returnType, nint[] parameters, nint method, nint invoker, nint virtualMethod,
-        Func<int, nint> allocate)
+        Func<int, nint> allocate, int trailingBytes = 0)
     {
         var record = (NativeMethodInfoStructHandler_29_1.Il2CppMethodInfo_29_1*)allocate(
-            sizeof(NativeMethodInfoStructHandler_29_1.Il2CppMethodInfo_29_1));
+            sizeof(NativeMethodInfoStructHandler_29_1.Il2CppMethodInfo_29_1) + trailingBytes);
         record->methodPointer = method;
         record->virtualMethodPointer = virtualMethod != 0 ? virtualMethod : method;
         record->invoker_method = invoker;

@@ -18,8 +18,9 @@ internal static unsafe class EnumInjector
 
     /// <summary>
     /// The record of a prepared enum over the underlying value class: a sealed subclass of
-    /// System.Enum, sized as its underlying value. It stays uninitialized, without type data or
-    /// fields, until the caller gives it its token and AttachEnumFields.
+    /// System.Enum, sized as its underlying value and typed as a value type. It stays
+    /// uninitialized, with no token in its type data and no fields, until the caller gives it its
+    /// token and AttachEnumFields.
     /// </summary>
     internal static NativeClassStructHandler_29_1.Il2CppClass_29_1* CreateEnumClass(INativeClassStruct enumBase, nint image,
         string namespaze, string name, nint underlying, Func<int, nint> allocate, Func<string, nint> utf8)
@@ -33,6 +34,7 @@ internal static unsafe class EnumInjector
         // An enum's element and cast class are its underlying class.
         klass->element_class = klass->castClass = (Il2CppClass*)underlying;
         ClassInjector.SetValueLayout(klass, size, (int)alignment);
+        ClassInjector.SetPreparedType(klass, 0, valueType: true);
         klass->_bitfield0 = NativeClassStructHandler_29_1.Il2CppClass_29_1.Bitfield0.enumtype;
         klass->_bitfield1 = NativeClassStructHandler_29_1.Il2CppClass_29_1.Bitfield1.is_blittable;
         return klass;
