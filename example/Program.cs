@@ -2,6 +2,7 @@
 // own detour provider and the Class::Init its preloader resolved, and the native preloader calls
 // each PublishDuringBootstrap inside the bootstrap window. Then a mod registers and schedules a job.
 // Every step prints what it returned or threw; off the game each one stops at its host check.
+using System.Reflection;
 using System.Runtime.InteropServices;
 using Il2CppInterop.Runtime.Injection;
 using Il2CppInterop.Runtime.Startup;
@@ -17,6 +18,13 @@ Step("start the runtime", () => $"native jobs ready: {Il2CppInteropRuntime.Insta
 // The preloader's bootstrap window query; none exists here, so each publication gets 0.
 Step("publish the NavMesh types", () => Published(() => NativeNavMeshRegistration.PublishDuringBootstrap(0)));
 Step("publish the video types", () => Published(() => NativeVideoRegistration.PublishDuringBootstrap(0)));
+// WWW's signatures name AudioType and MovieTexture, so those two are published before it. Its
+// entry is internal: the preloader finds it by name.
+Step("publish the AudioType type", () => Published(() => NativeAudioTypeRegistration.PublishDuringBootstrap(0)));
+Step("publish the MovieTexture type", () => Published(() => NativeMovieTextureRegistration.PublishDuringBootstrap(0)));
+Step("publish the WWW type", () => Published(() => typeof(NativeWwwRegistration)
+    .GetMethod("PublishDuringBootstrap", BindingFlags.Static | BindingFlags.NonPublic)!
+    .Invoke(null, BindingFlags.DoNotWrapExceptions, null, [(nint)0], null)));
 
 NativeJobRegistration? registration = null;
 Step("register a job callback", () =>

@@ -93,6 +93,21 @@ internal static class NativeCallbackExceptions
         _ => throw new ArgumentOutOfRangeException(nameof(parameterCount)),
     };
     internal static nint Claim(nint method) => Shared.Value.Claim(1, method);
+
+    /// <summary>
+    /// A method record served through a callback target: entries are the target, which becomes
+    /// the method pointer, and its invoker; body, the managed method the target calls with the
+    /// same arguments, follows the record as its trampoline.
+    /// </summary>
+    internal static unsafe NativeMethodInfoStructHandler_29_1.Il2CppMethodInfo_29_1* CreateTargetMethod(Il2CppClass* owner,
+        nint name, Il2CppMethodFlags flags, nint returnType, nint[] parameters, (nint Target, nint Invoker) entries, nint body,
+        Func<int, nint> allocate)
+    {
+        var method = ClassInjector.CreateMethod(owner, name, flags, returnType, parameters, entries.Target, entries.Invoker, 0,
+            allocate, sizeof(TargetMethod) - sizeof(NativeMethodInfoStructHandler_29_1.Il2CppMethodInfo_29_1));
+        ((TargetMethod*)method)->Trampoline = body;
+        return method;
+    }
     internal static (nint Target, nint Invoker) GetBooleanObjectTarget() => BooleanObject.Value;
     internal static (nint Target, nint Invoker) GetBooleanTarget() => Boolean.Value;
     internal static (nint Target, nint Invoker) GetReferenceTarget(bool returnsBoolean) =>

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Reflection;
 using Il2CppInterop.Runtime.Runtime;
 using Il2CppInterop.Runtime.Runtime.VersionSpecific.Class;
-using Il2CppInterop.Runtime.Runtime.VersionSpecific.PropertyInfo;
 using Il2CppInterop.Runtime.Startup;
 using ClassStruct = Il2CppInterop.Runtime.Runtime.Il2CppClass;
 using MethodInfoStruct = Il2CppInterop.Runtime.Runtime.Il2CppMethodInfo;
@@ -137,16 +136,8 @@ internal sealed partial class NativeNavMeshDataMetadata {
 				Array.ConvertAll(parameters, parameter => ClassInjector.ParameterType(parameter.Class, parameter.ByRef, 0, Allocate)), entries[index].Method, entries[index].Invoker, entries[index].Virtual, Allocate);
 			if (parameters.Length != 0) MethodParameters.Add(new NativeMethodParameterReflection.Entry((nint)methods[index], Array.ConvertAll(parameters, parameter => parameter.Name)));
 		}
-		NativePropertyInfoStructHandler_24_0.Il2CppPropertyInfo_24_0* accessors = (NativePropertyInfoStructHandler_24_0.Il2CppPropertyInfo_24_0*)Allocate(Math.Max(properties.Length, 1) * sizeof(NativePropertyInfoStructHandler_24_0.Il2CppPropertyInfo_24_0));
-		for (int index = 0; index < properties.Length; index++) {
-			accessors[index].parent = (ClassStruct*)owner;
-			accessors[index].name = String(properties[index].Name);
-			accessors[index].get = methods[2 * index];
-			accessors[index].set = methods[2 * index + 1];
-		}
+		ClassInjector.AttachProperties(klass, properties.Select((property, index) => (property.Name, (nint)methods[2 * index], (nint)methods[2 * index + 1])).ToArray(), Allocate, String);
 		klass->methods = methods;
 		klass->method_count = (ushort)members.Length;
-		klass->properties = (Il2CppPropertyInfo*)accessors;
-		klass->property_count = (ushort)properties.Length;
 	}
 }

@@ -3,6 +3,9 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
+using Il2CppInterop.Runtime.Runtime;
+using Il2CppInterop.Runtime.Runtime.VersionSpecific.Assembly;
+using Il2CppInterop.Runtime.Runtime.VersionSpecific.Image;
 
 namespace Il2CppInterop.Runtime.Injection;
 
@@ -16,6 +19,42 @@ internal sealed class NativeWwwImage : IDisposable
 
     internal nint Image { get; private set; }
     internal nint Assembly { get; private set; }
+
+    /// <summary>
+    /// The image and assembly records of the WWW module, which the native side appends to the
+    /// domain's assembly list on Publish. Both names must agree, as owned name lookups require.
+    /// </summary>
+    internal unsafe NativeWwwImage()
+    {
+        if (UnityVersionHandler.imageStructHandler is not NativeImageStructHandler_27_0 ||
+            UnityVersionHandler.assemblyStructHandler is not NativeAssemblyStructHandler_24_2)
+            throw new NotSupportedException("The WWW image requires the inspected native image and assembly layouts.");
+        try
+        {
+            var image = (NativeImageStructHandler_27_0.Il2CppImage_27_0*)Marshal.AllocHGlobal(
+                sizeof(NativeImageStructHandler_27_0.Il2CppImage_27_0));
+            Track((nint)image);
+            *image = default;
+            var assembly = (NativeAssemblyStructHandler_24_2.Il2CppAssembly_24_2*)Marshal.AllocHGlobal(
+                sizeof(NativeAssemblyStructHandler_24_2.Il2CppAssembly_24_2));
+            Track((nint)assembly);
+            *assembly = default;
+            image->name = String(ModuleName);
+            image->nameNoExt = String(AssemblyName);
+            image->assembly = (Il2CppAssembly*)assembly;
+            assembly->image = (Il2CppImage*)image;
+            assembly->referencedAssemblyStart = -1;
+            assembly->aname.name = image->nameNoExt;
+            assembly->aname.culture = String("");
+            Image = (nint)image;
+            Assembly = (nint)assembly;
+        }
+        catch
+        {
+            Dispose();
+            throw;
+        }
+    }
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     private delegate uint PublishAssembly(uint abi, ref Request request,

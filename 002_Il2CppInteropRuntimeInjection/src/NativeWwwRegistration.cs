@@ -74,7 +74,7 @@ public static class NativeWwwRegistration
                 using var name = NativeTypeNameLookup.PrepareOwnedImage(
                     "UnityEngine",
                     metadata.Image,
-                    ("WWW", metadata.Class));
+                    [("WWW", metadata.Class)]);
                 // The early window is checked again before each step that commits state, so
                 // publication stops if the window closed meanwhile.
                 NativeTypePublication.RequireEarlyWindow(window, player);

@@ -10,6 +10,7 @@ using Il2CppInterop.Runtime.Runtime;
 using Il2CppInterop.Runtime.Runtime.VersionSpecific.Class;
 using Il2CppInterop.Runtime.Runtime.VersionSpecific.FieldInfo;
 using Il2CppInterop.Runtime.Runtime.VersionSpecific.MethodInfo;
+using Il2CppInterop.Runtime.Runtime.VersionSpecific.PropertyInfo;
 using Il2CppInterop.Runtime.Runtime.VersionSpecific.Type;
 using Microsoft.Extensions.Logging;
 
@@ -259,6 +260,25 @@ public static unsafe class ClassInjector
         }
         klass->fields = (Il2CppFieldInfo*)native;
         klass->field_count = (ushort)fields.Length;
+        return native;
+    }
+
+    /// <summary>The properties of a prepared class over its accessor records; a zero setter means get-only.</summary>
+    internal static NativePropertyInfoStructHandler_24_0.Il2CppPropertyInfo_24_0* AttachProperties(
+        NativeClassStructHandler_29_1.Il2CppClass_29_1* klass, (string Name, nint Get, nint Set)[] properties,
+        Func<int, nint> allocate, Func<string, nint> utf8)
+    {
+        var native = (NativePropertyInfoStructHandler_24_0.Il2CppPropertyInfo_24_0*)allocate(
+            Math.Max(properties.Length, 1) * sizeof(NativePropertyInfoStructHandler_24_0.Il2CppPropertyInfo_24_0));
+        for (int i = 0; i < properties.Length; i++)
+        {
+            native[i].parent = (Il2CppClass*)klass;
+            native[i].name = utf8(properties[i].Name);
+            native[i].get = (Il2CppMethodInfo*)properties[i].Get;
+            native[i].set = (Il2CppMethodInfo*)properties[i].Set;
+        }
+        klass->properties = (Il2CppPropertyInfo*)native;
+        klass->property_count = (ushort)properties.Length;
         return native;
     }
 
