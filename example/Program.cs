@@ -25,6 +25,8 @@ Step("publish the MovieTexture type", () => Published(() => NativeMovieTextureRe
 Step("publish the WWW type", () => Published(() => typeof(NativeWwwRegistration)
     .GetMethod("PublishDuringBootstrap", BindingFlags.Static | BindingFlags.NonPublic)!
     .Invoke(null, BindingFlags.DoNotWrapExceptions, null, [(nint)0], null)));
+Step("publish the UIElements ValuesEnum type", () => Published(() => NativeStyleEnumRegistration.PublishDuringBootstrap(0)));
+Step("publish the EventDebugger types", () => Published(() => NativeEventDebuggerRegistration.PublishDuringBootstrap(0)));
 
 NativeJobRegistration? registration = null;
 Step("register a job callback", () =>

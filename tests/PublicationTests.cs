@@ -87,4 +87,22 @@ public class PublicationTests
         Assert.Equal(0, image.Image);
         Assert.Throws<ObjectDisposedException>(image.Retain);
     }
+
+    [Fact]
+    public void StyleEnumAndEventDebuggerPublicationRefuseThisHostAndServeNothingUnpublished()
+    {
+        var runtime = Host.Start(new Version(2022, 2, 16));
+
+        Assert.Throws<PlatformNotSupportedException>(() => NativeStyleEnumRegistration.PublishDuringBootstrap(0));
+        Assert.Throws<PlatformNotSupportedException>(() => NativeEventDebuggerRegistration.PublishDuringBootstrap(0));
+        Assert.Throws<InvalidOperationException>(() => NativeStyleEnumRegistration.RequirePublishedClass());
+        Assert.Throws<InvalidOperationException>(() => NativeStyleEnumRegistration.Initialize(null!));
+        Assert.Throws<InvalidOperationException>(() =>
+            NativeEventDebuggerRegistration.RequirePublishedClass("UnityEngine.UIElements.EventDebuggerTrace"));
+        Assert.Throws<InvalidOperationException>(() =>
+            NativeEventDebuggerRegistration.BindIterator<Il2CppObjectBase>(1, null!, null!, null!, null!, null!));
+        Assert.Throws<DllNotFoundException>(() => new NativeStyleEnumMetadata());
+        Assert.Throws<DllNotFoundException>(() => new NativeEventDebuggerMetadata());
+        Assert.Throws<InvalidOperationException>(runtime.ReleaseNativeJob);
+    }
 }

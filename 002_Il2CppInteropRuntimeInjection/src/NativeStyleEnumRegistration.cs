@@ -57,8 +57,9 @@ public static class NativeStyleEnumRegistration
         failure?.Throw();
         NativeStyleEnumMetadata? current = graph;
         if (current?.Published != true) throw new InvalidOperationException("Native ValuesEnum was not published during startup. Use a matching native host, runtime and preloader.");
-        // Every accessor also requires the render-thread context, not just a published graph.
-        current.RequireContext(requireRenderThread: true);
+        // Every accessor also requires the graph's retained, attached context, not just a
+        // published graph.
+        current.RequireContext(requirePublished: true);
         return current;
     }
 }
