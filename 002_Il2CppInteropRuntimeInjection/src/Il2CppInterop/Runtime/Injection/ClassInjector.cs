@@ -328,6 +328,38 @@ public static unsafe class ClassInjector
     }
 
     /// <summary>
+    /// A private static void(IntPtr frame) method of owner over a native adapter's body and its
+    /// invoker: engine internals are called through il2cpp_runtime_invoke with a filled frame. The
+    /// record lives as long as the process, as the bindings that hold it do.
+    /// </summary>
+    internal static nint CreateFrameMethod(nint owner, nint body, nint invoker)
+    {
+        if (UnityVersionHandler.methodInfoStructHandler is not NativeMethodInfoStructHandler_29_1)
+            throw new NotSupportedException("Frame methods require the metadata 29 method layout.");
+        return (nint)CreateMethod((Il2CppClass*)owner, Utf8("InvokeNativeFrame"),
+            Il2CppMethodFlags.METHOD_ATTRIBUTE_PRIVATE | Il2CppMethodFlags.METHOD_ATTRIBUTE_STATIC | Il2CppMethodFlags.METHOD_ATTRIBUTE_HIDE_BY_SIG,
+            ParameterType(Il2CppClassPointerStore<Il2CppSystem.Void>.NativeClassPtr, false, 0, Allocate),
+            [ParameterType(Il2CppClassPointerStore<nint>.NativeClassPtr, false, 0, Allocate)], body, invoker, 0, Allocate);
+    }
+
+    /// <summary>Runs a frame method on frame; returns the managed exception it raised, or zero.</summary>
+    internal static nint InvokeFrameMethod(nint method, void* frame)
+    {
+        void** argument = stackalloc void*[1];
+        argument[0] = &frame;
+        nint exception = 0;
+        IL2CPP.il2cpp_runtime_invoke(method, 0, argument, ref exception);
+        return exception;
+    }
+
+    /// <summary>An adapter's status is 2 once the call is done; otherwise its error buffer says why.</summary>
+    internal static void RequireFrameStatus(uint status, byte* error, string operation)
+    {
+        if (status != 2)
+            throw new InvalidOperationException($"{operation} failed: {Marshal.PtrToStringUTF8((nint)error)}");
+    }
+
+    /// <summary>
     /// A method record for an injected entry; it is not virtual, so it has no vtable slot.
     /// </summary>
     internal static Il2CppMethodInfo* CreateMethod(Il2CppClass* owner, MethodInfo managed, nint entry,
