@@ -55,6 +55,43 @@ public static class NativeVisualPredicate
         internal readonly nint TargetClass;
         private readonly NativeMethodParameterReflection parameterReflection;
 
+        /// <summary>
+        /// Injects the predicate object's class once, then serves its Predicate through the
+        /// boolean(object) callback target, whose trampoline is Invoke, so that no managed
+        /// exception reaches the native caller.
+        /// </summary>
+        internal unsafe Binding()
+        {
+            Domain = IL2CPP.il2cpp_domain_get();
+            VisualElement = IL2CPP.GetIl2CppClass("UnityEngine.UIElementsModule.dll", "UnityEngine.UIElements", "VisualElement");
+            if (Domain == IntPtr.Zero || VisualElement == IntPtr.Zero)
+                throw new NotSupportedException("The native UIElements VisualElement identity is unavailable.");
+            ClassInjector.RegisterTypeInIl2Cpp(typeof(VisualPredicateTarget), new RegisterTypeOptions { LogSuccess = false });
+            TargetClass = Il2CppClassPointerStore<VisualPredicateTarget>.NativeClassPtr;
+            var injected = UnityVersionHandler.Wrap((Il2CppMethodInfo*)IL2CPP.il2cpp_class_get_method_from_name(TargetClass, "Predicate", 1))
+                ?? throw new NotSupportedException("The injected visual predicate has no Predicate method.");
+            RequirePredicate(injected);
+            var managed = typeof(VisualPredicateTarget).GetMethod(nameof(VisualPredicateTarget.Predicate))!;
+            lock (CallbackGate)
+            {
+                var record = NativeCallbackExceptions.CreateTargetMethod(injected.Class, injected.Name, injected.Flags,
+                    (nint)injected.ReturnType, [IL2CPP.il2cpp_method_get_param(injected.Pointer, 0)],
+                    NativeCallbackExceptions.GetBooleanObjectTarget(), (nint)(delegate* unmanaged[Cdecl]<nint, nint, nint, byte>)&Invoke,
+                    ClassInjector.Allocate);
+                var target = UnityVersionHandler.Wrap((Il2CppMethodInfo*)record)!;
+                RequirePredicate(target);
+                // The class's method table dispatches Predicate to the target from now on.
+                var klass = UnityVersionHandler.Wrap((Il2CppClass*)TargetClass)!;
+                for (var index = 0; index < klass.MethodCount; index++)
+                    if ((nint)klass.Methods[index] == injected.Pointer)
+                        klass.Methods[index] = (Il2CppMethodInfo*)record;
+                parameterReflection = new NativeMethodParameterReflection(
+                    [new NativeMethodParameterReflection.Entry(target.Pointer, ["value"])]);
+                CallbackTargetParameters.Add(parameterReflection);
+                CallbackTargets.Add((Domain, managed, TargetClass), target);
+            }
+        }
+
         private static unsafe void RequirePredicate(
             INativeMethodInfoStruct method)
         {
