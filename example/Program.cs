@@ -1,9 +1,12 @@
 // Does the host's part and no more: the game's mod loader creates and starts the runtime with its
 // own detour provider and the Class::Init its preloader resolved, and the native preloader calls
-// each PublishDuringBootstrap inside the bootstrap window. Then a mod registers and schedules a job.
+// each PublishDuringBootstrap inside the bootstrap window; the mod loader then hands its Harmony
+// instance to the inventory call trace. Then a mod registers and schedules a job.
 // Every step prints what it returned or threw; off the game each one stops at its host check.
 using System.Reflection;
 using System.Runtime.InteropServices;
+using HarmonyLib;
+using Il2CppInterop.HarmonySupport;
 using Il2CppInterop.Runtime.Injection;
 using Il2CppInterop.Runtime.Startup;
 
@@ -27,6 +30,9 @@ Step("publish the WWW type", () => Published(() => typeof(NativeWwwRegistration)
     .Invoke(null, BindingFlags.DoNotWrapExceptions, null, [(nint)0], null)));
 Step("publish the UIElements ValuesEnum type", () => Published(() => NativeStyleEnumRegistration.PublishDuringBootstrap(0)));
 Step("publish the EventDebugger types", () => Published(() => NativeEventDebuggerRegistration.PublishDuringBootstrap(0)));
+// The mod loader hands its Harmony instance to the inventory call trace at startup.
+Step("apply the inventory call trace", () =>
+    $"patched methods: {InventoryCallTracePatches.Apply(new Harmony("example.mod-loader"))}");
 
 NativeJobRegistration? registration = null;
 Step("register a job callback", () =>

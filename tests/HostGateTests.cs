@@ -1,4 +1,5 @@
 using System.Reflection;
+using HarmonyLib;
 using Il2CppInterop.HarmonySupport;
 using Il2CppInterop.Runtime.Injection;
 using Xunit;
@@ -25,5 +26,15 @@ public class HostGateTests
         InventoryCallTrace.Arguments(0, [1]);
         InventoryCallTrace.Finish(0, null);
         InventoryCallTrace.Failure(0, new InvalidOperationException(), []);
+    }
+
+    [Fact]
+    public void TheInventoryTracePatchesNothingOutsideTheGame()
+    {
+        var harmony = new Harmony("tests.inventory-call-trace");
+
+        Assert.Throws<ArgumentNullException>(() => InventoryCallTracePatches.Apply(null!));
+        Assert.Equal(0, InventoryCallTracePatches.Apply(harmony));
+        Assert.Empty(harmony.GetPatchedMethods());
     }
 }
