@@ -45,11 +45,7 @@ internal sealed unsafe partial class NativeEventDebuggerMetadata
                             (references ? NativeClassStructHandler_29_1.Il2CppClass_29_1.Bitfield0.has_references : 0);
         klass->_bitfield1 = NativeClassStructHandler_29_1.Il2CppClass_29_1.Bitfield1.size_inited |
                             NativeClassStructHandler_29_1.Il2CppClass_29_1.Bitfield1.is_vtable_initialized;
-        var token = InjectorHelpers.CreateClassToken((nint)klass);
-        // A token that cannot be recorded for Dispose is taken back before rethrowing.
-        try { tokens.Add(token); }
-        catch { InjectorHelpers.s_InjectedClasses.TryRemove(token, out _); throw; }
-        ClassInjector.SetPreparedType(klass, token, valueType: false);
+        ClassInjector.SetPreparedType(klass, tokens, valueType: false);
         return UnityVersionHandler.Wrap((Il2CppClass*)klass)!;
     }
 

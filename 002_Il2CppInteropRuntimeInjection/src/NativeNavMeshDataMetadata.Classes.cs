@@ -88,7 +88,7 @@ internal sealed partial class NativeNavMeshDataMetadata {
 		}
 		klass->_bitfield0 = 0;
 		klass->_bitfield1 = valueType ? NativeClassStructHandler_29_1.Il2CppClass_29_1.Bitfield1.is_blittable : 0;
-		SetToken(klass, valueType);
+		ClassInjector.SetPreparedType(klass, tokens, valueType);
 		return UnityVersionHandler.Wrap((ClassStruct*)klass)!;
 	}
 	/// <summary>An Int32 enum of the graph, complete with its constants.</summary>
@@ -98,7 +98,7 @@ internal sealed partial class NativeNavMeshDataMetadata {
 		if (integer == 0) throw new NotSupportedException("The native NavMesh enum underlying type is unavailable.");
 		NativeClassStructHandler_29_1.Il2CppClass_29_1* klass = EnumInjector.CreateEnumClass(enumBase, image, Namespace, name, integer, Allocate, String);
 		// The constants are typed by the enum itself, so its token comes first.
-		SetToken(klass, valueType: true);
+		ClassInjector.SetPreparedType(klass, tokens, valueType: true);
 		EnumInjector.AttachEnumFields(klass, integer, values, Allocate, String, enumDefaults);
 		Complete(UnityVersionHandler.Wrap((ClassStruct*)klass)!);
 		return (nint)klass;
@@ -108,12 +108,6 @@ internal sealed partial class NativeNavMeshDataMetadata {
 		ClassInjector.AttachFields((NativeClassStructHandler_29_1.Il2CppClass_29_1*)klass.Pointer,
 			fields.Select(field => (field.Name, field.Class, sizeof(Il2CppObject) + field.Offset, (ushort)FieldAttributes.Private)).ToArray(), Allocate, String);
 		Complete(klass);
-	}
-	private unsafe void SetToken(NativeClassStructHandler_29_1.Il2CppClass_29_1* klass, bool valueType) {
-		long token = InjectorHelpers.CreateClassToken((nint)klass);
-		// A token that cannot be recorded for Dispose is taken back before rethrowing.
-		try { tokens.Add(token); } catch { InjectorHelpers.s_InjectedClasses.TryRemove(token, out _); throw; }
-		ClassInjector.SetPreparedType(klass, token, valueType);
 	}
 	private static void Complete(INativeClassStruct klass) => klass.InitializedAndNoError = klass.IsVtableInitialized = klass.SizeInited = klass.Initialized = true;
 	/// <summary>

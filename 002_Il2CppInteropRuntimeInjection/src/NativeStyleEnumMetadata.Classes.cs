@@ -18,11 +18,7 @@ internal sealed unsafe partial class NativeStyleEnumMetadata
             Il2CppClassAttributes.TYPE_ATTRIBUTE_BEFORE_FIELD_INIT, Allocate, String);
         klass->image = (Il2CppImage*)image;
         klass->declaringType = (Il2CppClass*)OwnerClass;
-        var token = InjectorHelpers.CreateClassToken((nint)klass);
-        // A token that cannot be recorded for Dispose is taken back before rethrowing.
-        try { tokens.Add(token); }
-        catch { InjectorHelpers.s_InjectedClasses.TryRemove(token, out _); throw; }
-        ClassInjector.SetPreparedType(klass, token, valueType: false);
+        ClassInjector.SetPreparedType(klass, tokens, valueType: false);
         return UnityVersionHandler.Wrap((Il2CppClass*)klass)!;
     }
 

@@ -52,9 +52,7 @@ public static partial class ValueTypeInjector
                                 NativeClassStructHandler_29_1.Il2CppClass_29_1.Bitfield1.is_blittable |
                                 NativeClassStructHandler_29_1.Il2CppClass_29_1.Bitfield1.is_vtable_initialized;
 
-            var token = InjectorHelpers.CreateClassToken((nint)klass);
-            _tokens.Add(token);
-            ClassInjector.SetPreparedType(klass, token, valueType: true);
+            ClassInjector.SetPreparedType(klass, _tokens, valueType: true);
 
             var fields = ClassInjector.AttachFields(klass, layout.Fields.Select((field, i) => (field.Field.Name, fieldClasses[i],
                 sizeof(Il2CppObject) + field.Offset,

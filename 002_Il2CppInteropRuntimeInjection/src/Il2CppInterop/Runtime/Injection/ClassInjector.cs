@@ -232,6 +232,18 @@ public static unsafe class ClassInjector
         klass->this_arg.mods |= NativeTypeStructHandler_27_0.Il2CppType_27_0.Modifiers.byref;
     }
 
+    /// <summary>
+    /// SetPreparedType with a new token that tokens records for its owner's Dispose; a token that
+    /// cannot be recorded is taken back before rethrowing.
+    /// </summary>
+    internal static void SetPreparedType(NativeClassStructHandler_29_1.Il2CppClass_29_1* klass, ICollection<long> tokens, bool valueType)
+    {
+        long token = InjectorHelpers.CreateClassToken((nint)klass);
+        try { tokens.Add(token); }
+        catch { InjectorHelpers.s_InjectedClasses.TryRemove(token, out _); throw; }
+        SetPreparedType(klass, token, valueType);
+    }
+
     /// <summary>The sizes of a value class whose unboxed value takes size bytes.</summary>
     internal static void SetValueLayout(NativeClassStructHandler_29_1.Il2CppClass_29_1* klass, int size, int alignment)
     {
