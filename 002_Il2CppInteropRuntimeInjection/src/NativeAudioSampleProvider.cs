@@ -280,7 +280,7 @@ public static partial class NativeAudioSampleProvider
             // Value0 is the float count, which becomes whole frames. For example, 1024 floats with
             // 2 channels gives 512 frames, and a trailing partial frame is ignored (1025 / 2 =
             // 512).
-            var container = NativeJobContainerCodec<TArray>.EncodeArrayView<float>(sampleFrames, readOnly: true);
+            var container = NativeJobContainerCodec<TArray>.EncodeArrayView<float>(sampleFrames, readOnly: false);
             return active.ConsumeFrames(
                 Volatile.Read(ref state->Id),
                 container.Buffer,

@@ -62,23 +62,31 @@ internal static unsafe class NativeNavMeshBuilderMethods
             data = RequireType(owner.Data),
             settings = RequireType(owner.Settings),
         };
-        descriptors.table = (Il2CppMethodInfo**)owner.Allocate(descriptors.current!.Entries.Length * IntPtr.Size);
+        descriptors.table = (Il2CppMethodInfo**)owner.Allocate(
+            descriptors.current!.Entries.Length * IntPtr.Size);
         var sources = RequireType(IL2CPP.il2cpp_array_class_get(RequireType(owner.Source), 1));
         var operation = Core("AsyncOperation");
         Add(ref descriptors, 0, "CollectSourcesInternal", sources, Collect(false, ref descriptors));
         Add(ref descriptors, 1, "CollectSourcesInternal_Injected", sources, Collect(true, ref descriptors));
-        Add(ref descriptors, 2, "UpdateNavMeshDataListInternal", descriptors.boolean, Update(false, ref descriptors));
-        Add(ref descriptors, 3, "UpdateNavMeshDataListInternal_Injected", descriptors.boolean, Update(true, ref descriptors));
-        Add(ref descriptors, 4, "Cancel", RequireType(Il2CppClassPointerStore<Il2CppSystem.Void>.NativeClassPtr),
-            [new("data", descriptors.data)]);
-        Add(ref descriptors, 5, "UpdateNavMeshDataAsyncListInternal", operation, Update(false, ref descriptors));
-        Add(ref descriptors, 6, "UpdateNavMeshDataAsyncListInternal_Injected", operation, Update(true, ref descriptors));
+        Add(ref descriptors, 2, "UpdateNavMeshDataListInternal", descriptors.boolean,
+            Update(false, ref descriptors));
+        Add(ref descriptors, 3, "UpdateNavMeshDataListInternal_Injected", descriptors.boolean,
+            Update(true, ref descriptors));
+        // NavMeshBuilder.Cancel(NavMeshData) is public; the internal calls are private.
+        Add(ref descriptors, 4, "Cancel",
+            RequireType(Il2CppClassPointerStore<Il2CppSystem.Void>.NativeClassPtr),
+            [new("data", descriptors.data)], Il2CppMethodFlags.METHOD_ATTRIBUTE_PUBLIC);
+        Add(ref descriptors, 5, "UpdateNavMeshDataAsyncListInternal", operation,
+            Update(false, ref descriptors));
+        Add(ref descriptors, 6, "UpdateNavMeshDataAsyncListInternal_Injected", operation,
+            Update(true, ref descriptors));
         var klass = (NativeClassStructHandler_29_1.Il2CppClass_29_1*)descriptors.klass!.Pointer;
         klass->methods = descriptors.table;
         klass->method_count = (ushort)descriptors.current!.Entries.Length;
     }
 
-    private static void Add(ref Descriptors descriptors, int index, string name, IntPtr result, Parameter[] parameters)
+    private static void Add(ref Descriptors descriptors, int index, string name, IntPtr result,
+        Parameter[] parameters, Il2CppMethodFlags access = Il2CppMethodFlags.METHOD_ATTRIBUTE_PRIVATE)
     {
         var owner = descriptors.owner!;
         var (method, invoker) = descriptors.current!.Entries[index];
@@ -86,8 +94,9 @@ internal static unsafe class NativeNavMeshBuilderMethods
             ? ClassInjector.ParameterType(parameter.Type, true, 0, owner.Allocate)
             : NativeType(parameter.Type));
         var record = ClassInjector.CreateMethod(descriptors.klass!.ClassPointer, owner.String(name),
-            Il2CppMethodFlags.METHOD_ATTRIBUTE_PRIVATE | Il2CppMethodFlags.METHOD_ATTRIBUTE_STATIC |
-            Il2CppMethodFlags.METHOD_ATTRIBUTE_HIDE_BY_SIG, NativeType(result), types, method, invoker, 0, owner.Allocate);
+            access | Il2CppMethodFlags.METHOD_ATTRIBUTE_STATIC |
+            Il2CppMethodFlags.METHOD_ATTRIBUTE_HIDE_BY_SIG, NativeType(result), types, method, invoker, 0,
+            owner.Allocate);
         descriptors.table[index] = (Il2CppMethodInfo*)record;
         owner.MethodParameters.Add(new NativeMethodParameterReflection.Entry((IntPtr)record,
             Array.ConvertAll(parameters, parameter => parameter.Name)));

@@ -165,7 +165,7 @@ public static unsafe class ClassInjector
     /// <summary>
     /// A new class record derived from an initialized parent: the parent's record and vtable are
     /// copied, so its sizes, GC descriptor, image and interface offsets carry over; what belongs
-    /// to the parent alone is reset, and the names, flags and hierarchy become the type's. Callers
+    /// to the parent alone, its type kind included, is reset, and the names, flags and hierarchy become the type's. Callers
     /// add the type data, fields or methods and the initialized state, and fill the addedSlots
     /// vtable slots that follow the parent's.
     /// </summary>
@@ -207,6 +207,8 @@ public static unsafe class ClassInjector
         klass->cctor_finished_or_no_cctor = 1;
         klass->cctor_thread = 0;
         klass->token = 0;
+        // A System.Object parent's kind is OBJECT; a derived record is a CLASS until its caller says VALUETYPE.
+        klass->byval_arg.type = klass->this_arg.type = Il2CppTypeEnum.IL2CPP_TYPE_CLASS;
         klass->flags = flags;
         klass->typeHierarchyDepth = (byte)(source->typeHierarchyDepth + 1);
         klass->typeHierarchy = (Il2CppClass**)allocate(klass->typeHierarchyDepth * sizeof(nint));
