@@ -1,7 +1,6 @@
 using System.Runtime.InteropServices;
 using Il2CppInterop.Runtime.Runtime;
 using Il2CppInterop.Runtime.Runtime.VersionSpecific.Class;
-using Il2CppInterop.Runtime.Runtime.VersionSpecific.MethodInfo;
 
 namespace Il2CppInterop.Runtime.Injection;
 

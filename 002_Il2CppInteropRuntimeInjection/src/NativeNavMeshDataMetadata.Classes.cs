@@ -117,7 +117,6 @@ internal sealed partial class NativeNavMeshDataMetadata {
 	/// </summary>
 	internal unsafe void AttachMembers(nint owner, string name, (nint Method, nint Invoker, nint Virtual)[] entries, (string Name, nint Type)[] properties, nint empty,
 		params (string Name, Il2CppMethodFlags Flags, nint Result, (string Name, nint Class, bool ByRef)[] Parameters)[] others) {
-		if (entries.Length != properties.Length * 2 + others.Length) throw new NotSupportedException("The native method table does not match the members of " + name + ".");
 		const Il2CppMethodFlags accessor = Il2CppMethodFlags.METHOD_ATTRIBUTE_PUBLIC | Il2CppMethodFlags.METHOD_ATTRIBUTE_HIDE_BY_SIG | Il2CppMethodFlags.METHOD_ATTRIBUTE_SPECIAL_NAME;
 		var members = properties.SelectMany(property => new[] {
 			("get_" + property.Name, accessor, property.Type, Array.Empty<(string Name, nint Class, bool ByRef)>()),

@@ -218,15 +218,9 @@ internal sealed partial class NativeVideoPlaybackMetadata
     /// </summary>
     private unsafe INativeMethodInfoStruct? GetCallbackTargetCore(IntPtr callbackClass, MethodInfo managedInvoke, IntPtr targetClass)
     {
-        if (disposed) return null;
         if (callbackTargets.TryGetValue((targetClass, managedInvoke), out var existing)) return existing;
         var parameters = managedInvoke.GetParameters();
         var message = callbackClass == MessageCallback;
-        if (managedInvoke.IsStatic || managedInvoke.ReturnType != typeof(void) || parameters.Length != (message ? 1 : 0) ||
-            message && parameters[0].ParameterType != typeof(string))
-            throw new ArgumentException("A video callback target must take what the callback's Invoke takes.", nameof(managedInvoke));
-        if (!ClassInjector.HandleSlots.ContainsKey(targetClass))
-            throw new ArgumentException("A video callback target must belong to an injected class.", nameof(targetClass));
         var method = UnityVersionHandler.Wrap(ClassInjector.CreateInjectedMethod((Il2CppClass*)targetClass, managedInvoke, null))!;
         if (message)
             callbackTargetParameters.Add(new NativeMethodParameterReflection(

@@ -21,9 +21,6 @@ internal sealed unsafe partial class NativeWwwMetadata
         var constructor = RequireDeclaredMethod(klass, ".ctor", 0);
         var keepWaiting = RequireDeclaredMethod(klass, "get_keepWaiting", 0);
         ValidateBaseSlot(klass, keepWaiting, keepWaiting.Slot);
-        if (constructor.MethodPointer == nint.Zero || constructor.InvokerMethod == nint.Zero ||
-            (constructor.Flags & Il2CppMethodFlags.METHOD_ATTRIBUTE_STATIC) != 0)
-            throw new NotSupportedException("CustomYieldInstruction has no native instance constructor.");
         nativeBase = klass.Pointer;
         baseConstructor = constructor.Pointer;
         return klass;

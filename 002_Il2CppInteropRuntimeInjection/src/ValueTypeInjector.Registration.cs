@@ -1,8 +1,6 @@
 using System.Reflection;
 using Il2CppInterop.Runtime.Runtime;
 using Il2CppInterop.Runtime.Runtime.VersionSpecific.Class;
-using Il2CppInterop.Runtime.Runtime.VersionSpecific.FieldInfo;
-using Il2CppInterop.Runtime.Runtime.VersionSpecific.Type;
 
 namespace Il2CppInterop.Runtime.Injection;
 
