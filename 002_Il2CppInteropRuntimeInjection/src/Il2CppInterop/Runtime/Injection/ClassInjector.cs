@@ -165,9 +165,9 @@ public static unsafe class ClassInjector
     /// <summary>
     /// A new class record derived from an initialized parent: the parent's record and vtable are
     /// copied, so its sizes, GC descriptor, image and interface offsets carry over; what belongs
-    /// to the parent alone, its type kind included, is reset, and the names, flags and hierarchy become the type's. Callers
-    /// add the type data, fields or methods and the initialized state, and fill the addedSlots
-    /// vtable slots that follow the parent's.
+    /// to the parent alone, its type kind included, is reset, and the names, flags and hierarchy
+    /// become the type's. Callers add the type data, fields or methods and the initialized state,
+    /// and fill the addedSlots vtable slots that follow the parent's.
     /// </summary>
     internal static NativeClassStructHandler_29_1.Il2CppClass_29_1* DeriveClass(nint parentPointer, string name,
         string namespaze, Il2CppClassAttributes flags, Func<int, nint> allocate, Func<string, nint> utf8, int addedSlots = 0)
@@ -207,7 +207,7 @@ public static unsafe class ClassInjector
         klass->cctor_finished_or_no_cctor = 1;
         klass->cctor_thread = 0;
         klass->token = 0;
-        // A System.Object parent's kind is OBJECT; a derived record is a CLASS until its caller says VALUETYPE.
+        // System.Object's kind is OBJECT; a derived record is a CLASS until its caller makes it a VALUETYPE.
         klass->byval_arg.type = klass->this_arg.type = Il2CppTypeEnum.IL2CPP_TYPE_CLASS;
         klass->flags = flags;
         klass->typeHierarchyDepth = (byte)(source->typeHierarchyDepth + 1);
