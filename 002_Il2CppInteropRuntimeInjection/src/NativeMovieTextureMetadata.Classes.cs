@@ -29,39 +29,48 @@ internal sealed partial class NativeMovieTextureMetadata
     /// </summary>
     private unsafe void AttachMethods(INativeClassStruct klass)
     {
-        nint @void = Il2CppClassPointerStore<Il2CppSystem.Void>.NativeClassPtr, boolean = Il2CppClassPointerStore<bool>.NativeClassPtr;
-        const Il2CppMethodFlags instance = Il2CppMethodFlags.METHOD_ATTRIBUTE_PUBLIC | Il2CppMethodFlags.METHOD_ATTRIBUTE_HIDE_BY_SIG;
-        const Il2CppMethodFlags accessor = instance | Il2CppMethodFlags.METHOD_ATTRIBUTE_SPECIAL_NAME;
+        nint @void = Il2CppClassPointerStore<Il2CppSystem.Void>.NativeClassPtr;
+        nint boolean = Il2CppClassPointerStore<bool>.NativeClassPtr;
+        const Il2CppMethodFlags Instance =
+            Il2CppMethodFlags.METHOD_ATTRIBUTE_PUBLIC | Il2CppMethodFlags.METHOD_ATTRIBUTE_HIDE_BY_SIG;
+        const Il2CppMethodFlags Accessor = Instance | Il2CppMethodFlags.METHOD_ATTRIBUTE_SPECIAL_NAME;
         var action = NativeCallbackExceptions.GetDirectTarget(0);
         var flag = NativeCallbackExceptions.GetBooleanTarget();
         nint invoke = (nint)(delegate* unmanaged[Cdecl]<nint, nint, void>)&InvokeAction;
         nint readBoolean = (nint)(delegate* unmanaged[Cdecl]<nint, nint, byte>)&ReadBoolean;
-        var signatures = new (string Name, Il2CppMethodFlags Flags, nint Result, (nint Target, nint Invoker) Entries, nint Body)[]
+        var signatures = new (string Name, Il2CppMethodFlags Flags, nint Result,
+            (nint Target, nint Invoker) Entries, nint Body)[]
         {
-            ("FeatureRemoved", Il2CppMethodFlags.METHOD_ATTRIBUTE_PRIVATE | Il2CppMethodFlags.METHOD_ATTRIBUTE_STATIC |
-                Il2CppMethodFlags.METHOD_ATTRIBUTE_HIDE_BY_SIG, @void, action, (nint)(delegate* unmanaged[Cdecl]<nint, void>)&InvokeStatic),
-            (".ctor", Il2CppMethodFlags.METHOD_ATTRIBUTE_PRIVATE | Il2CppMethodFlags.METHOD_ATTRIBUTE_HIDE_BY_SIG |
-                Il2CppMethodFlags.METHOD_ATTRIBUTE_SPECIAL_NAME | Il2CppMethodFlags.METHOD_ATTRIBUTE_RT_SPECIAL_NAME, @void, action, invoke),
-            ("Play", instance, @void, action, invoke),
-            ("Stop", instance, @void, action, invoke),
-            ("Pause", instance, @void, action, invoke),
-            ("get_audioClip", accessor, audioClip, NativeCallbackExceptions.GetReferenceFactoryTarget(),
+            ("FeatureRemoved", Il2CppMethodFlags.METHOD_ATTRIBUTE_PRIVATE |
+                Il2CppMethodFlags.METHOD_ATTRIBUTE_STATIC | Il2CppMethodFlags.METHOD_ATTRIBUTE_HIDE_BY_SIG,
+                @void, action, (nint)(delegate* unmanaged[Cdecl]<nint, void>)&InvokeStatic),
+            (".ctor", Il2CppMethodFlags.METHOD_ATTRIBUTE_PRIVATE |
+                Il2CppMethodFlags.METHOD_ATTRIBUTE_HIDE_BY_SIG |
+                Il2CppMethodFlags.METHOD_ATTRIBUTE_SPECIAL_NAME |
+                Il2CppMethodFlags.METHOD_ATTRIBUTE_RT_SPECIAL_NAME, @void, action, invoke),
+            ("Play", Instance, @void, action, invoke),
+            ("Stop", Instance, @void, action, invoke),
+            ("Pause", Instance, @void, action, invoke),
+            ("get_audioClip", Accessor, audioClip, NativeCallbackExceptions.GetReferenceFactoryTarget(),
                 (nint)(delegate* unmanaged[Cdecl]<nint, nint, nint>)&ReadAudioClip),
-            ("get_loop", accessor, boolean, flag, readBoolean),
-            ("set_loop", accessor, @void, NativeCallbackExceptions.GetScalarTarget(
+            ("get_loop", Accessor, boolean, flag, readBoolean),
+            ("set_loop", Accessor, @void, NativeCallbackExceptions.GetScalarTarget(
                 NativeCallbackExceptions.GetScalarArgumentKind(typeof(bool), false)!.Value),
                 (nint)(delegate* unmanaged[Cdecl]<nint, byte, nint, void>)&WriteLoop),
-            ("get_isPlaying", accessor, boolean, flag, readBoolean),
-            ("get_isReadyToPlay", accessor, boolean, flag, readBoolean),
-            ("get_duration", accessor, Il2CppClassPointerStore<float>.NativeClassPtr,
-                NativeCallbackExceptions.GetScalarTarget(NativeCallbackExceptions.GetScalarKind(typeof(float))!.Value),
+            ("get_isPlaying", Accessor, boolean, flag, readBoolean),
+            ("get_isReadyToPlay", Accessor, boolean, flag, readBoolean),
+            ("get_duration", Accessor, Il2CppClassPointerStore<float>.NativeClassPtr,
+                NativeCallbackExceptions.GetScalarTarget(
+                    NativeCallbackExceptions.GetScalarKind(typeof(float))!.Value),
                 (nint)(delegate* unmanaged[Cdecl]<nint, nint, float>)&ReadDuration),
         };
         var table = (Il2CppMethodInfo**)Allocate(signatures.Length * IntPtr.Size);
         for (var index = 0; index < signatures.Length; index++)
         {
             var (name, flags, result, entries, body) = signatures[index];
-            nint[] parameters = (Operation)index == Operation.SetLoop ? [IL2CPP.il2cpp_class_get_type(boolean)] : [];
+            nint[] parameters = (Operation)index == Operation.SetLoop
+                ? [IL2CPP.il2cpp_class_get_type(boolean)]
+                : [];
             var method = NativeCallbackExceptions.CreateTargetMethod(klass.ClassPointer, String(name), flags,
                 IL2CPP.il2cpp_class_get_type(result), parameters, entries, body, Allocate);
             table[index] = (Il2CppMethodInfo*)method;
@@ -81,7 +90,8 @@ internal sealed partial class NativeMovieTextureMetadata
         native->methods = table;
         native->method_count = (ushort)signatures.Length;
         ClassInjector.AttachProperties(native, Array.ConvertAll(properties, property => (property.Name,
-            (nint)table[(int)property.Get], property.Set is { } set ? (nint)table[(int)set] : 0)), Allocate, String);
+                (nint)table[(int)property.Get], property.Set is { } set ? (nint)table[(int)set] : 0)),
+            Allocate, String);
         parameterReflection = new NativeMethodParameterReflection(
             [new NativeMethodParameterReflection.Entry(methods[(int)Operation.SetLoop], ["value"])]);
     }

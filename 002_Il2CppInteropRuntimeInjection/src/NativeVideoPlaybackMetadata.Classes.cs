@@ -71,16 +71,16 @@ internal sealed partial class NativeVideoPlaybackMetadata
         List<NativeMethodParameterReflection.Entry> names)
     {
         var entries = LifecycleBindings.Get(runtime, player).Entries;
-        var @void = Il2CppClassPointerStore<Il2CppSystem.Void>.NativeClassPtr;
+        var void_ = Il2CppClassPointerStore<Il2CppSystem.Void>.NativeClassPtr;
         const Il2CppMethodFlags constructor = PublicMethod | Il2CppMethodFlags.METHOD_ATTRIBUTE_SPECIAL_NAME |
                                               Il2CppMethodFlags.METHOD_ATTRIBUTE_RT_SPECIAL_NAME;
         var dispose = CreateMethod(Manager, "Dispose", PublicMethod | Il2CppMethodFlags.METHOD_ATTRIBUTE_VIRTUAL |
-            Il2CppMethodFlags.METHOD_ATTRIBUTE_NEW_SLOT, @void, [], entries[1], names);
+            Il2CppMethodFlags.METHOD_ATTRIBUTE_NEW_SLOT, void_, [], entries[1], names);
         dispose->slot = (ushort)vtableCount;
         ((VirtualInvokeData*)((NativeClassStructHandler_29_1.Il2CppClass_29_1*)Manager + 1))[vtableCount] =
             new VirtualInvokeData { methodPtr = dispose->virtualMethodPointer, method = (Il2CppMethodInfo*)dispose };
-        AppendMethods(Manager, (IntPtr)CreateMethod(Manager, ".ctor", constructor, @void, [], entries[0], names), (IntPtr)dispose);
-        AppendMethods(Playback, (IntPtr)CreateMethod(Playback, ".ctor", constructor, @void,
+        AppendMethods(Manager, (IntPtr)CreateMethod(Manager, ".ctor", constructor, void_, [], entries[0], names), (IntPtr)dispose);
+        AppendMethods(Playback, (IntPtr)CreateMethod(Playback, ".ctor", constructor, void_,
             [new VideoParameter("ptr", Il2CppClassPointerStore<IntPtr>.NativeClassPtr)], entries[2], names));
     }
 
@@ -92,7 +92,7 @@ internal sealed partial class NativeVideoPlaybackMetadata
         List<NativeMethodParameterReflection.Entry> names)
     {
         var entries = PlaybackBindings.Get(runtime, player).Entries;
-        IntPtr @void = Il2CppClassPointerStore<Il2CppSystem.Void>.NativeClassPtr, boolean = Il2CppClassPointerStore<bool>.NativeClassPtr;
+        IntPtr void_ = Il2CppClassPointerStore<Il2CppSystem.Void>.NativeClassPtr, boolean = Il2CppClassPointerStore<bool>.NativeClassPtr;
         IntPtr unsigned = Il2CppClassPointerStore<uint>.NativeClassPtr, single = Il2CppClassPointerStore<float>.NativeClassPtr;
         IntPtr track = Il2CppClassPointerStore<ushort>.NativeClassPtr, frames = Il2CppClassPointerStore<ulong>.NativeClassPtr;
         IntPtr frame = Il2CppClassPointerStore<long>.NativeClassPtr;
@@ -103,35 +103,54 @@ internal sealed partial class NativeVideoPlaybackMetadata
         VideoParameter Value(string name, IntPtr klass) => new(name, klass);
         (Il2CppMethodFlags, IntPtr, VideoParameter[])[] signatures =
         [
-            (PublicMethod, @void, []), (PublicMethod, @void, []), (PublicMethod, @void, []), (PublicMethod, Error, []),
-            (PublicMethod, boolean, []), (PublicMethod, boolean, []), (PublicMethod, @void, []), (PublicMethod, boolean, []),
-            (PublicMethod, unsigned, []), (PublicMethod, unsigned, []), (PublicMethod, single, []), (PublicMethod, single, []),
-            (PublicMethod, frames, []), (PublicMethod, unsigned, []), (PublicMethod, unsigned, []), (PublicMethod, PixelFormat, []),
-            (PublicMethod, boolean, []), (PublicMethod, @void, [Value("skipOnDrop", boolean)]),
-            (PublicMethod, texture, [Value("texture", texture),
+            (PublicMethod, void_, []), // StartPlayback
+            (PublicMethod, void_, []), // PausePlayback
+            (PublicMethod, void_, []), // StopPlayback
+            (PublicMethod, Error, []), // GetStatus
+            (PublicMethod, boolean, []), // IsReady
+            (PublicMethod, boolean, []), // IsPlaying
+            (PublicMethod, void_, []), // Step
+            (PublicMethod, boolean, []), // CanStep
+            (PublicMethod, unsigned, []), // GetWidth
+            (PublicMethod, unsigned, []), // GetHeight
+            (PublicMethod, single, []), // GetFrameRate
+            (PublicMethod, single, []), // GetDuration
+            (PublicMethod, frames, []), // GetFrameCount
+            (PublicMethod, unsigned, []), // GetPixelAspectRatioNumerator
+            (PublicMethod, unsigned, []), // GetPixelAspectRatioDenominator
+            (PublicMethod, PixelFormat, []), // GetPixelFormat
+            (PublicMethod, boolean, []), // CanNotSkipOnDrop
+            (PublicMethod, void_, [Value("skipOnDrop", boolean)]), // SetSkipOnDrop
+            (PublicMethod, texture, [Value("texture", texture), // GetTexture
                 new VideoParameter("outputFrameNum", frame, true, ParameterAttributes.Out)]),
-            (PublicMethod, @void, [Value("frameIndex", frame), Value("seekCompletedCallback", PlaybackCallback)]),
-            (PublicMethod, @void, [Value("secs", Il2CppClassPointerStore<double>.NativeClassPtr),
+            (PublicMethod, void_, [Value("frameIndex", frame), Value("seekCompletedCallback", PlaybackCallback)]), // SeekToFrame
+            (PublicMethod, void_, [Value("secs", Il2CppClassPointerStore<double>.NativeClassPtr), // SeekToTime
                 Value("seekCompletedCallback", PlaybackCallback)]),
-            (PublicMethod, single, []), (PublicMethod, @void, [Value("value", single)]),
-            (PublicMethod, boolean, []), (PublicMethod, @void, [Value("value", boolean)]),
-            (PublicMethod, @void, [Value("enable", boolean)]),
-            (PublicMethod, track, []), (PublicMethod, track, [Value("trackIdx", track)]),
-            (PublicMethod, unsigned, [Value("trackIdx", track)]),
-            (PublicMethod, @void, [Value("trackIdx", track), Value("enabled", boolean), Value("softwareOutput", boolean),
-                Value("audioSource", audioSource)]),
-            (PrivateMethod, unsigned, [Value("trackIndex", track)]), (PublicStatic, boolean, []),
-            (PrivateStatic, Il2CppClassPointerStore<IntPtr>.NativeClassPtr, []),
-            (PrivateStatic, @void, [Value("ptr", Il2CppClassPointerStore<IntPtr>.NativeClassPtr)]),
-            (PublicMethod, Playback, [Value("fileName", Il2CppClassPointerStore<string>.NativeClassPtr),
+            (PublicMethod, single, []), // GetPlaybackSpeed
+            (PublicMethod, void_, [Value("value", single)]), // SetPlaybackSpeed
+            (PublicMethod, boolean, []), // GetLoop
+            (PublicMethod, void_, [Value("value", boolean)]), // SetLoop
+            (PublicMethod, void_, [Value("enable", boolean)]), // SetAdjustToLinearSpace
+            (PublicMethod, track, []), // GetAudioTrackCount
+            (PublicMethod, track, [Value("trackIdx", track)]), // GetAudioChannelCount
+            (PublicMethod, unsigned, [Value("trackIdx", track)]), // GetAudioSampleRate
+            (PublicMethod, void_, [Value("trackIdx", track), Value("enabled", boolean), // SetAudioTarget
+                Value("softwareOutput", boolean), Value("audioSource", audioSource)]),
+            (PrivateMethod, unsigned, [Value("trackIndex", track)]), // GetAudioSampleProviderId
+            (PublicStatic, boolean, []), // PlatformSupportsH265
+            (PrivateStatic, Il2CppClassPointerStore<IntPtr>.NativeClassPtr, []), // Internal_Create
+            (PrivateStatic, void_, [Value("ptr", Il2CppClassPointerStore<IntPtr>.NativeClassPtr)]), // Internal_Destroy
+            (PublicMethod, Playback, [Value("fileName", Il2CppClassPointerStore<string>.NativeClassPtr), // CreateVideoPlayback
                 Value("errorCallback", MessageCallback), Value("readyCallback", ManagerCallback),
                 Value("reachedEndCallback", ManagerCallback),
                 new VideoParameter("splitAlpha", boolean, false, ParameterAttributes.Optional | ParameterAttributes.HasDefault,
                     noSplitValue)]),
-            (PublicMethod, @void, [Value("playback", Playback)]),
-            (PublicMethod | Il2CppMethodFlags.METHOD_ATTRIBUTE_SPECIAL_NAME, frames, []), (PublicMethod, @void, []),
-            (Il2CppMethodFlags.METHOD_ATTRIBUTE_PRIVATE | Il2CppMethodFlags.METHOD_ATTRIBUTE_FAM_AND_ASSEM |
-             Il2CppMethodFlags.METHOD_ATTRIBUTE_STATIC | Il2CppMethodFlags.METHOD_ATTRIBUTE_HIDE_BY_SIG, @void, []),
+            (PublicMethod, void_, [Value("playback", Playback)]), // ReleaseVideoPlayback
+            (PublicMethod | Il2CppMethodFlags.METHOD_ATTRIBUTE_SPECIAL_NAME, frames, []), // get_videoPlaybackCount
+            (PublicMethod, void_, []), // Update
+            (Il2CppMethodFlags.METHOD_ATTRIBUTE_PRIVATE | // ProcessOSMainLoopMessagesForTesting
+             Il2CppMethodFlags.METHOD_ATTRIBUTE_FAM_AND_ASSEM | Il2CppMethodFlags.METHOD_ATTRIBUTE_STATIC |
+             Il2CppMethodFlags.METHOD_ATTRIBUTE_HIDE_BY_SIG, void_, []),
         ];
         var methods = new IntPtr[PlaybackCalls.Length];
         for (var index = 0; index < methods.Length; index++)
@@ -177,14 +196,14 @@ internal sealed partial class NativeVideoPlaybackMetadata
         klass->declaringType = (Il2CppClass*)owner;
         klass->image = (Il2CppImage*)Image;
         SetClassToken(UnityVersionHandler.Wrap((Il2CppClass*)klass)!);
-        var @void = Il2CppClassPointerStore<Il2CppSystem.Void>.NativeClassPtr;
+        var void_ = Il2CppClassPointerStore<Il2CppSystem.Void>.NativeClassPtr;
         var objectClass = Il2CppClassPointerStore<Il2CppSystem.Object>.NativeClassPtr;
         var message = donor.Invoke.ParametersCount == 1;
         var methods = (Il2CppMethodInfo**)Allocate(4 * IntPtr.Size);
-        methods[0] = (Il2CppMethodInfo*)CreateMethod((IntPtr)klass, ".ctor", donor.Constructor.Flags, @void,
+        methods[0] = (Il2CppMethodInfo*)CreateMethod((IntPtr)klass, ".ctor", donor.Constructor.Flags, void_,
             [new VideoParameter("object", objectClass), new VideoParameter("method", Il2CppClassPointerStore<IntPtr>.NativeClassPtr)],
             (donor.Constructor.MethodPointer, donor.Constructor.InvokerMethod), names);
-        methods[1] = (Il2CppMethodInfo*)CreateMethod((IntPtr)klass, "Invoke", donor.Invoke.Flags, @void, Arguments(message),
+        methods[1] = (Il2CppMethodInfo*)CreateMethod((IntPtr)klass, "Invoke", donor.Invoke.Flags, void_, Arguments(message),
             (donor.Invoke.MethodPointer, donor.Invoke.InvokerMethod), names);
         var beginInvoke = CreateMethod((IntPtr)klass, "BeginInvoke", donor.BeginInvoke.Flags,
             Il2CppClassPointerStore<Il2CppSystem.IAsyncResult>.NativeClassPtr,
@@ -193,7 +212,7 @@ internal sealed partial class NativeVideoPlaybackMetadata
             (begin, donor.BeginInvoke.InvokerMethod), names, sizeof(AsyncBeginMethod) - sizeof(NativeMethodInfoStructHandler_29_1.Il2CppMethodInfo_29_1));
         ((AsyncBeginMethod*)beginInvoke)->Dispatch = dispatch;
         methods[2] = (Il2CppMethodInfo*)beginInvoke;
-        methods[3] = (Il2CppMethodInfo*)CreateMethod((IntPtr)klass, "EndInvoke", donor.EndInvoke.Flags, @void,
+        methods[3] = (Il2CppMethodInfo*)CreateMethod((IntPtr)klass, "EndInvoke", donor.EndInvoke.Flags, void_,
             [new VideoParameter("result", Il2CppClassPointerStore<Il2CppSystem.IAsyncResult>.NativeClassPtr)],
             (donor.EndInvoke.MethodPointer, donor.EndInvoke.InvokerMethod), names);
         var donors = new[] { donor.Constructor, donor.Invoke, donor.BeginInvoke, donor.EndInvoke };

@@ -59,13 +59,13 @@ internal sealed unsafe partial class NativeWwwMetadata
     private void AttachFields(INativeClassStruct klass)
     {
         var raw = (NativeClassStructHandler_29_1.Il2CppClass_29_1*)klass.Pointer;
-        const ushort Private = (ushort)FieldAttributes.Private;
+        const ushort privateField = (ushort)FieldAttributes.Private;
         ClassInjector.AttachFields(raw,
         [
-            ("<threadPriority>k__BackingField", signatureClasses["UnityEngine.ThreadPriority"], 16, Private),
-            ("_uwr", signatureClasses["UnityEngine.Networking.UnityWebRequest"], 24, Private),
-            ("_assetBundle", signatureClasses["UnityEngine.AssetBundle"], 32, Private),
-            ("_responseHeaders", signatureClasses[Headers], 40, Private),
+            ("<threadPriority>k__BackingField", signatureClasses["UnityEngine.ThreadPriority"], 16, privateField),
+            ("_uwr", signatureClasses["UnityEngine.Networking.UnityWebRequest"], 24, privateField),
+            ("_assetBundle", signatureClasses["UnityEngine.AssetBundle"], 32, privateField),
+            ("_responseHeaders", signatureClasses[Headers], 40, privateField),
         ], Allocate, String);
         raw->instance_size = raw->actualSize = 48;
         raw->gc_desc = nint.Zero;
@@ -84,13 +84,13 @@ internal sealed unsafe partial class NativeWwwMetadata
         cachedBundleProxyType = core.GetType("UnityEngine.CachedAssetBundle", throwOnError: true);
         var names = new List<NativeMethodParameterReflection.Entry>(methods.Length);
         var table = (Il2CppMethodInfo**)Allocate(methods.Length * nint.Size);
-        const Il2CppMethodFlags Public = Il2CppMethodFlags.METHOD_ATTRIBUTE_PUBLIC | Il2CppMethodFlags.METHOD_ATTRIBUTE_HIDE_BY_SIG;
-        const Il2CppMethodFlags Static = Public | Il2CppMethodFlags.METHOD_ATTRIBUTE_STATIC;
-        const Il2CppMethodFlags Constructor = Public | Il2CppMethodFlags.METHOD_ATTRIBUTE_SPECIAL_NAME | Il2CppMethodFlags.METHOD_ATTRIBUTE_RT_SPECIAL_NAME;
-        const Il2CppMethodFlags Getter = Public | Il2CppMethodFlags.METHOD_ATTRIBUTE_SPECIAL_NAME;
-        const Il2CppMethodFlags Private = Il2CppMethodFlags.METHOD_ATTRIBUTE_PRIVATE | Il2CppMethodFlags.METHOD_ATTRIBUTE_HIDE_BY_SIG;
+        const Il2CppMethodFlags publicMethod = Il2CppMethodFlags.METHOD_ATTRIBUTE_PUBLIC | Il2CppMethodFlags.METHOD_ATTRIBUTE_HIDE_BY_SIG;
+        const Il2CppMethodFlags staticMethod = publicMethod | Il2CppMethodFlags.METHOD_ATTRIBUTE_STATIC;
+        const Il2CppMethodFlags constructor = publicMethod | Il2CppMethodFlags.METHOD_ATTRIBUTE_SPECIAL_NAME | Il2CppMethodFlags.METHOD_ATTRIBUTE_RT_SPECIAL_NAME;
+        const Il2CppMethodFlags getter = publicMethod | Il2CppMethodFlags.METHOD_ATTRIBUTE_SPECIAL_NAME;
+        const Il2CppMethodFlags privateMethod = Il2CppMethodFlags.METHOD_ATTRIBUTE_PRIVATE | Il2CppMethodFlags.METHOD_ATTRIBUTE_HIDE_BY_SIG;
         // Private and FamANDAssem together are the metadata encoding of internal access.
-        const Il2CppMethodFlags Internal = Private | Il2CppMethodFlags.METHOD_ATTRIBUTE_FAM_AND_ASSEM;
+        const Il2CppMethodFlags internalMethod = privateMethod | Il2CppMethodFlags.METHOD_ATTRIBUTE_FAM_AND_ASSEM;
         var crcDefault = 0u;
         var noCrc = new Il2CppSystem.Object(IL2CPP.il2cpp_value_box(signatureClasses["System.UInt32"], (nint)(&crcDefault)));
 
@@ -143,86 +143,86 @@ internal sealed unsafe partial class NativeWwwMetadata
         var booleanReference = (nint)(delegate* unmanaged[Cdecl]<nint, byte, nint, nint>)&InvokeBooleanReference;
         var url = Value("url", "System.String");
 
-        Add(0, "EscapeURL", Static, "System.String", Source<Func<nint, string>>(0, staticString), Value("s", "System.String"));
-        Add(1, "EscapeURL", Static, "System.String", Source<Func<nint, nint, string>>(1, staticStringPair),
+        Add(0, "EscapeURL", staticMethod, "System.String", Source<Func<nint, string>>(0, staticString), Value("s", "System.String"));
+        Add(1, "EscapeURL", staticMethod, "System.String", Source<Func<nint, nint, string>>(1, staticStringPair),
             Value("s", "System.String"), Value("e", "System.Text.Encoding"));
-        Add(2, "UnEscapeURL", Static, "System.String", Source<Func<nint, string>>(2, staticString), Value("s", "System.String"));
-        Add(3, "UnEscapeURL", Static, "System.String", Source<Func<nint, nint, string>>(3, staticStringPair),
+        Add(2, "UnEscapeURL", staticMethod, "System.String", Source<Func<nint, string>>(2, staticString), Value("s", "System.String"));
+        Add(3, "UnEscapeURL", staticMethod, "System.String", Source<Func<nint, nint, string>>(3, staticStringPair),
             Value("s", "System.String"), Value("e", "System.Text.Encoding"));
-        Add(4, "LoadFromCacheOrDownload", Static, "UnityEngine.WWW", Source<Func<nint, int, Il2CppObjectBase?>>(4,
+        Add(4, "LoadFromCacheOrDownload", staticMethod, "UnityEngine.WWW", Source<Func<nint, int, Il2CppObjectBase?>>(4,
             (nint)(delegate* unmanaged[Cdecl]<nint, int, nint, nint>)&InvokeStaticVersion), url, Value("version", "System.Int32"));
-        Add(5, "LoadFromCacheOrDownload", Static, "UnityEngine.WWW", Source<Func<nint, int, uint, Il2CppObjectBase?>>(5,
+        Add(5, "LoadFromCacheOrDownload", staticMethod, "UnityEngine.WWW", Source<Func<nint, int, uint, Il2CppObjectBase?>>(5,
             (nint)(delegate* unmanaged[Cdecl]<nint, int, uint, nint, nint>)&InvokeStaticVersionCrc), url,
             Value("version", "System.Int32"), Value("crc", "System.UInt32"));
-        Add(6, "LoadFromCacheOrDownload", Static, "UnityEngine.WWW", Source<Func<nint, nint, Il2CppObjectBase?>>(6,
+        Add(6, "LoadFromCacheOrDownload", staticMethod, "UnityEngine.WWW", Source<Func<nint, nint, Il2CppObjectBase?>>(6,
             (nint)(delegate* unmanaged[Cdecl]<nint, Hash128Value, nint, nint>)&InvokeStaticHash, hashProxyType), url,
             Value("hash", "UnityEngine.Hash128"));
-        Add(7, "LoadFromCacheOrDownload", Static, "UnityEngine.WWW", Source<Func<nint, nint, uint, Il2CppObjectBase?>>(7,
+        Add(7, "LoadFromCacheOrDownload", staticMethod, "UnityEngine.WWW", Source<Func<nint, nint, uint, Il2CppObjectBase?>>(7,
             (nint)(delegate* unmanaged[Cdecl]<nint, Hash128Value, uint, nint, nint>)&InvokeStaticHashCrc, hashProxyType), url,
             Value("hash", "UnityEngine.Hash128"), Value("crc", "System.UInt32"));
-        Add(8, "LoadFromCacheOrDownload", Static, "UnityEngine.WWW", Source<Func<nint, nint, uint, Il2CppObjectBase?>>(8,
+        Add(8, "LoadFromCacheOrDownload", staticMethod, "UnityEngine.WWW", Source<Func<nint, nint, uint, Il2CppObjectBase?>>(8,
             (nint)(delegate* unmanaged[Cdecl]<nint, nint, uint, nint, nint>)&InvokeStaticCachedBundle, cachedBundleProxyType), url,
             Value("cachedBundle", "UnityEngine.CachedAssetBundle"),
             new WwwParameter("crc", "System.UInt32", ParameterAttributes.Optional | ParameterAttributes.HasDefault));
-        Add(9, ".ctor", Constructor, "System.Void", referenceAction, url);
-        Add(10, ".ctor", Constructor, "System.Void", referencePair, url, Value("form", "UnityEngine.WWWForm"));
-        Add(11, ".ctor", Constructor, "System.Void", referencePair, url, Value("postData", "System.Byte[]"));
-        Add(12, ".ctor", Constructor, "System.Void", referenceTriple, url, Value("postData", "System.Byte[]"),
+        Add(9, ".ctor", constructor, "System.Void", referenceAction, url);
+        Add(10, ".ctor", constructor, "System.Void", referencePair, url, Value("form", "UnityEngine.WWWForm"));
+        Add(11, ".ctor", constructor, "System.Void", referencePair, url, Value("postData", "System.Byte[]"));
+        Add(12, ".ctor", constructor, "System.Void", referenceTriple, url, Value("postData", "System.Byte[]"),
             Value("headers", "System.Collections.Hashtable"));
-        Add(13, ".ctor", Constructor, "System.Void", referenceTriple, url, Value("postData", "System.Byte[]"), Value("headers", Headers));
-        Add(14, ".ctor", Internal | Il2CppMethodFlags.METHOD_ATTRIBUTE_SPECIAL_NAME | Il2CppMethodFlags.METHOD_ATTRIBUTE_RT_SPECIAL_NAME,
+        Add(13, ".ctor", constructor, "System.Void", referenceTriple, url, Value("postData", "System.Byte[]"), Value("headers", Headers));
+        Add(14, ".ctor", internalMethod | Il2CppMethodFlags.METHOD_ATTRIBUTE_SPECIAL_NAME | Il2CppMethodFlags.METHOD_ATTRIBUTE_RT_SPECIAL_NAME,
             "System.Void", Source<Action<nint, nint, nint, nint, uint>>(14,
                 (nint)(delegate* unmanaged[Cdecl]<nint, nint, nint, Hash128Value, uint, nint, void>)&InvokeHashConstructor, hashProxyType),
             url, Value("name", "System.String"), Value("hash", "UnityEngine.Hash128"), Value("crc", "System.UInt32"));
-        Add(15, "get_assetBundle", Getter, "UnityEngine.AssetBundle", readReference);
-        Add(16, "get_audioClip", Getter, "UnityEngine.AudioClip", readReference);
-        Add(17, "get_bytes", Getter, "System.Byte[]", readReference);
-        Add(18, "get_movie", Getter, "UnityEngine.MovieTexture", readReference);
-        Add(19, "get_size", Getter, "System.Int32", readInt32);
-        Add(20, "get_bytesDownloaded", Getter, "System.Int32", readInt32);
-        Add(21, "get_error", Getter, "System.String", readString);
-        Add(22, "get_isDone", Getter, "System.Boolean", readBoolean);
-        Add(23, "get_progress", Getter, "System.Single", readSingle);
-        Add(24, "get_responseHeaders", Getter, Headers, readReference);
-        Add(25, "get_data", Getter, "System.String", readString);
-        Add(26, "get_text", Getter, "System.String", readString);
-        Add(27, "CreateTextureFromDownloadedData", Private, "UnityEngine.Texture2D",
+        Add(15, "get_assetBundle", getter, "UnityEngine.AssetBundle", readReference);
+        Add(16, "get_audioClip", getter, "UnityEngine.AudioClip", readReference);
+        Add(17, "get_bytes", getter, "System.Byte[]", readReference);
+        Add(18, "get_movie", getter, "UnityEngine.MovieTexture", readReference);
+        Add(19, "get_size", getter, "System.Int32", readInt32);
+        Add(20, "get_bytesDownloaded", getter, "System.Int32", readInt32);
+        Add(21, "get_error", getter, "System.String", readString);
+        Add(22, "get_isDone", getter, "System.Boolean", readBoolean);
+        Add(23, "get_progress", getter, "System.Single", readSingle);
+        Add(24, "get_responseHeaders", getter, Headers, readReference);
+        Add(25, "get_data", getter, "System.String", readString);
+        Add(26, "get_text", getter, "System.String", readString);
+        Add(27, "CreateTextureFromDownloadedData", privateMethod, "UnityEngine.Texture2D",
             Source<Func<nint, byte, Il2CppObjectBase?>>(27, booleanReference), Value("markNonReadable", "System.Boolean"));
-        Add(28, "get_texture", Getter, "UnityEngine.Texture2D", readReference);
-        Add(29, "get_textureNonReadable", Getter, "UnityEngine.Texture2D", readReference);
-        Add(30, "LoadImageIntoTexture", Public, "System.Void", referenceAction, Value("texture", "UnityEngine.Texture2D"));
-        Add(31, "get_threadPriority", Getter, "UnityEngine.ThreadPriority", readInt32);
-        Add(32, "set_threadPriority", Getter, "System.Void", Target<Action<nint, int>>((nint)(delegate* unmanaged[Cdecl]<nint, int, nint, void>)&WriteInt32,
+        Add(28, "get_texture", getter, "UnityEngine.Texture2D", readReference);
+        Add(29, "get_textureNonReadable", getter, "UnityEngine.Texture2D", readReference);
+        Add(30, "LoadImageIntoTexture", publicMethod, "System.Void", referenceAction, Value("texture", "UnityEngine.Texture2D"));
+        Add(31, "get_threadPriority", getter, "UnityEngine.ThreadPriority", readInt32);
+        Add(32, "set_threadPriority", getter, "System.Void", Target<Action<nint, int>>((nint)(delegate* unmanaged[Cdecl]<nint, int, nint, void>)&WriteInt32,
             NativeCallbackExceptions.GetScalarTarget(NativeCallbackExceptions.GetScalarArgumentKind(typeof(int), false)!.Value)),
             Value("value", "UnityEngine.ThreadPriority"));
-        Add(33, "get_uploadProgress", Getter, "System.Single", readSingle);
-        Add(34, "get_url", Getter, "System.String", readString);
-        Add(35, "get_keepWaiting", Getter | Il2CppMethodFlags.METHOD_ATTRIBUTE_VIRTUAL, "System.Boolean", readBoolean);
+        Add(33, "get_uploadProgress", getter, "System.Single", readSingle);
+        Add(34, "get_url", getter, "System.String", readString);
+        Add(35, "get_keepWaiting", getter | Il2CppMethodFlags.METHOD_ATTRIBUTE_VIRTUAL, "System.Boolean", readBoolean);
         // Final, virtual and a new slot: the implementation of IDisposable.Dispose.
-        Add(36, "Dispose", Public | Il2CppMethodFlags.METHOD_ATTRIBUTE_VIRTUAL | Il2CppMethodFlags.METHOD_ATTRIBUTE_NEW_SLOT |
+        Add(36, "Dispose", publicMethod | Il2CppMethodFlags.METHOD_ATTRIBUTE_VIRTUAL | Il2CppMethodFlags.METHOD_ATTRIBUTE_NEW_SLOT |
             (Il2CppMethodFlags)0x0020, "System.Void", Target<Action<nint>>((nint)(delegate* unmanaged[Cdecl]<nint, nint, void>)&InvokeAction,
             NativeCallbackExceptions.GetDirectTarget(0)));
-        Add(37, "GetAudioClipInternal", Internal, "UnityEngine.Object", Source<Func<nint, byte, byte, byte, int, Il2CppObjectBase?>>(37,
+        Add(37, "GetAudioClipInternal", internalMethod, "UnityEngine.Object", Source<Func<nint, byte, byte, byte, int, Il2CppObjectBase?>>(37,
                 (nint)(delegate* unmanaged[Cdecl]<nint, byte, byte, byte, int, nint, nint>)&InvokeAudioClipInternal),
             Value("threeD", "System.Boolean"), Value("stream", "System.Boolean"), Value("compressed", "System.Boolean"),
             Value("audioType", "UnityEngine.AudioType"));
-        Add(38, "GetAudioClip", Public, "UnityEngine.AudioClip", readReference);
-        Add(39, "GetAudioClip", Public, "UnityEngine.AudioClip", Source<Func<nint, byte, Il2CppObjectBase?>>(39, booleanReference),
+        Add(38, "GetAudioClip", publicMethod, "UnityEngine.AudioClip", readReference);
+        Add(39, "GetAudioClip", publicMethod, "UnityEngine.AudioClip", Source<Func<nint, byte, Il2CppObjectBase?>>(39, booleanReference),
             Value("threeD", "System.Boolean"));
-        Add(40, "GetAudioClip", Public, "UnityEngine.AudioClip", Source<Func<nint, byte, byte, Il2CppObjectBase?>>(40,
+        Add(40, "GetAudioClip", publicMethod, "UnityEngine.AudioClip", Source<Func<nint, byte, byte, Il2CppObjectBase?>>(40,
                 (nint)(delegate* unmanaged[Cdecl]<nint, byte, byte, nint, nint>)&InvokeBooleanPairReference),
             Value("threeD", "System.Boolean"), Value("stream", "System.Boolean"));
-        Add(41, "GetAudioClip", Public, "UnityEngine.AudioClip", Source<Func<nint, byte, byte, int, Il2CppObjectBase?>>(41,
+        Add(41, "GetAudioClip", publicMethod, "UnityEngine.AudioClip", Source<Func<nint, byte, byte, int, Il2CppObjectBase?>>(41,
                 (nint)(delegate* unmanaged[Cdecl]<nint, byte, byte, int, nint, nint>)&InvokeBooleanPairInt32Reference),
             Value("threeD", "System.Boolean"), Value("stream", "System.Boolean"), Value("audioType", "UnityEngine.AudioType"));
-        Add(42, "GetAudioClipCompressed", Public, "UnityEngine.AudioClip", readReference);
-        Add(43, "GetAudioClipCompressed", Public, "UnityEngine.AudioClip", Source<Func<nint, byte, Il2CppObjectBase?>>(43, booleanReference),
+        Add(42, "GetAudioClipCompressed", publicMethod, "UnityEngine.AudioClip", readReference);
+        Add(43, "GetAudioClipCompressed", publicMethod, "UnityEngine.AudioClip", Source<Func<nint, byte, Il2CppObjectBase?>>(43, booleanReference),
             Value("threeD", "System.Boolean"));
-        Add(44, "GetAudioClipCompressed", Public, "UnityEngine.AudioClip", Source<Func<nint, byte, int, Il2CppObjectBase?>>(44,
+        Add(44, "GetAudioClipCompressed", publicMethod, "UnityEngine.AudioClip", Source<Func<nint, byte, int, Il2CppObjectBase?>>(44,
                 (nint)(delegate* unmanaged[Cdecl]<nint, byte, int, nint, nint>)&InvokeBooleanInt32Reference),
             Value("threeD", "System.Boolean"), Value("audioType", "UnityEngine.AudioType"));
-        Add(45, "GetMovieTexture", Public, "UnityEngine.MovieTexture", readReference);
-        Add(46, "WaitUntilDoneIfPossible", Private, "System.Boolean", readBoolean);
+        Add(45, "GetMovieTexture", publicMethod, "UnityEngine.MovieTexture", readReference);
+        Add(46, "WaitUntilDoneIfPossible", privateMethod, "System.Boolean", readBoolean);
         GC.KeepAlive(noCrc);
 
         var raw = (NativeClassStructHandler_29_1.Il2CppClass_29_1*)klass.Pointer;
