@@ -323,7 +323,7 @@ internal sealed class NativeMethodParameterReflection : IDisposable
 			{
 				// entries stays pinned only for the native call.
 				fixed (NativeEntry* first = entries)
-					batch = binding.Register(2, first, (uint)entries.Length);
+					batch = binding.Register(1, first, (uint)entries.Length);
 			}
 			// A zero handle leaves batch at zero, so Dispose does nothing and EnableAsyncMessages
 			// throws.
