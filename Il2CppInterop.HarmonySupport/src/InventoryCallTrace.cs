@@ -13,10 +13,7 @@ internal static class InventoryCallTrace
     private static readonly object Sync = new();
     private static readonly Dictionary<string, int> Counts = new();
     private static readonly StreamWriter? Writer = Open();
-    /// <summary>
-    /// Measured from type initialization, which also opens the file: 15 * 60 * 1000 = 900000 ms
-    /// after the writer exists.
-    /// </summary>
+    /// <summary>Fifteen minutes, measured from type initialization, which also opens the file.</summary>
     private static readonly long Deadline = Environment.TickCount64 + 15L * 60 * 1000;
     private static int sequence;
 
@@ -140,11 +137,11 @@ internal static class InventoryCallTrace
                     Writer.WriteLine("#" + id + " FAILED-ARG " + i + " " + Describe(values[i]));
                     // Native Nullable wrappers also log the class pointer held by the preloader's
                     // storage type. Any failed lookup along the chain just omits the line.
-                    if (values[i] is Il2CppObjectBase observed && observed.GetType() is { IsGenericType: true } observedClass
-                        && observedClass.GetGenericTypeDefinition() == typeof(Il2CppSystem.Nullable<>)
-                        && AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == "Modstoke.Preloader") is { } bridge
-                        && bridge.GetType("Modstoke.Preloader.InteropNativeValueStorage+ValueType`1") is { } storageType
-                        && storageType.MakeGenericType(observedClass).GetField("Class", BindingFlags.Static | BindingFlags.NonPublic)?.GetValue(null) is nint expected)
+                    if (values[i] is Il2CppObjectBase observed && observed.GetType() is { IsGenericType: true } observedType
+                        && observedType.GetGenericTypeDefinition() == typeof(Il2CppSystem.Nullable<>)
+                        && AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == "Modstoke.Preloader") is { } preloader
+                        && preloader.GetType("Modstoke.Preloader.InteropNativeValueStorage+ValueType`1") is { } storageType
+                        && storageType.MakeGenericType(observedType).GetField("Class", BindingFlags.Static | BindingFlags.NonPublic)?.GetValue(null) is nint expected)
                         Writer.WriteLine("#" + id + " STORAGE-EXPECTED " + ClassName(expected) + " @0x" + expected.ToString("X"));
                 }
             }

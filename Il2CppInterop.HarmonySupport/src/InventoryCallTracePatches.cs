@@ -19,8 +19,8 @@ public static class InventoryCallTracePatches
     public static int Apply(Harmony harmony)
     {
         ArgumentNullException.ThrowIfNull(harmony);
-        var prefix = Patch(nameof(Prefix));
-        var finalizer = Patch(nameof(Finalizer));
+        var prefix = PatchMethod(nameof(Prefix));
+        var finalizer = PatchMethod(nameof(Finalizer));
         var patched = 0;
         foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies())
         {
@@ -32,7 +32,7 @@ public static class InventoryCallTracePatches
                         continue;
                     // A void method has no result to hand on, so it takes the postfix without one.
                     harmony.Patch(method, prefix,
-                        Patch(method.ReturnType == typeof(void) ? nameof(VoidPostfix) : nameof(Postfix)), finalizer: finalizer);
+                        PatchMethod(method.ReturnType == typeof(void) ? nameof(VoidPostfix) : nameof(Postfix)), finalizer: finalizer);
                     patched++;
                 }
             }
@@ -40,7 +40,7 @@ public static class InventoryCallTracePatches
         return patched;
     }
 
-    private static HarmonyMethod Patch(string name) =>
+    private static HarmonyMethod PatchMethod(string name) =>
         new(typeof(InventoryCallTracePatches).GetMethod(name, BindingFlags.Static | BindingFlags.NonPublic)!);
 
     /// <summary>Types of an assembly that only partly loads are the ones that did.</summary>
