@@ -1,6 +1,5 @@
 using System.Runtime.ExceptionServices;
 using Il2CppInterop.Common;
-using Il2CppInterop.Runtime.Injection.Attributes;
 using Il2CppInterop.Runtime.Startup;
 
 namespace Il2CppInterop.Runtime.Injection;

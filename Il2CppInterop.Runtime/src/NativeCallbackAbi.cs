@@ -3,7 +3,6 @@ using System.Reflection;
 using System.Reflection.Emit;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using Il2CppInterop.Runtime.Injection.Attributes;
 using Il2CppInterop.Runtime.Runtime;
 
 namespace Il2CppInterop.Runtime.Injection;

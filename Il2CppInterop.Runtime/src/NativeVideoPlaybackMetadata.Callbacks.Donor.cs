@@ -2,7 +2,6 @@ using System.Runtime.InteropServices;
 using Il2CppInterop.Runtime.Runtime;
 using Il2CppInterop.Runtime.Runtime.VersionSpecific.Class;
 using Il2CppInterop.Runtime.Runtime.VersionSpecific.MethodInfo;
-using static Il2CppInterop.Runtime.UnhollowerSupport;
 
 namespace Il2CppInterop.Runtime.Injection;
 

@@ -3,7 +3,6 @@ using Il2CppInterop.Runtime.Runtime;
 using Il2CppInterop.Runtime.Runtime.VersionSpecific.Class;
 using Il2CppInterop.Runtime.Runtime.VersionSpecific.MethodInfo;
 using Il2CppInterop.Runtime.Runtime.VersionSpecific.Type;
-using static Il2CppInterop.Runtime.UnhollowerSupport;
 
 namespace Il2CppInterop.Runtime.Injection;
 

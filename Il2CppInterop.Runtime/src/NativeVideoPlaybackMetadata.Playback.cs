@@ -1,7 +1,6 @@
 using System.Runtime.InteropServices;
 using System.Reflection;
 using Il2CppInterop.Runtime.Runtime.VersionSpecific.MethodInfo;
-using static Il2CppInterop.Runtime.UnhollowerSupport;
 
 namespace Il2CppInterop.Runtime.Injection;
 

@@ -7,7 +7,6 @@ using Il2CppInterop.Runtime.Runtime.VersionSpecific.FieldInfo;
 using Il2CppInterop.Runtime.Runtime.VersionSpecific.MethodInfo;
 using Il2CppInterop.Runtime.Runtime.VersionSpecific.Type;
 using Il2CppInterop.Runtime.Startup;
-using static Il2CppInterop.Runtime.UnhollowerSupport;
 
 namespace Il2CppInterop.Runtime.Injection;
 

@@ -1,2 +1,0 @@
-// Imported by NativeAudioTypeMetadata.cs and NativeAudioTypeRegistration.cs; nothing is used from it.
-namespace Il2CppInterop.Runtime.Injection.Attributes;
