@@ -150,7 +150,7 @@ internal sealed partial class NativeAudioTypeMetadata : IDisposable
         if (enumClass == null || enumClass.ValueType || enumClass.EnumType || enumClass.IsGeneric ||
             enumClass.HasFinalize || enumClass.InstanceSize != (uint)sizeof(Il2CppObject) || IL2CPP.il2cpp_class_has_references(pointer) ||
             enumClass.TypeHierarchyDepth == 0 || (nint)enumClass.TypeHierarchy == 0 ||
-            ((Il2CppClass**)enumClass.TypeHierarchy)[enumClass.TypeHierarchyDepth - 1] != enumClass.ClassPointer ||
+            enumClass.TypeHierarchy[enumClass.TypeHierarchyDepth - 1] != enumClass.ClassPointer ||
             enumClass.VtableCount == 0 || enumClass.VTable == IntPtr.Zero ||
             (enumClass.InterfaceCount != 0 && (nint)enumClass.ImplementedInterfaces == 0) ||
             (enumClass.InterfaceOffsetsCount != 0 && (nint)enumClass.InterfaceOffsets == 0) ||

@@ -88,8 +88,8 @@ internal static class NativeCallbackExceptions
     /// </summary>
     internal static (nint Target, nint Invoker) GetDirectTarget(int parameterCount) => parameterCount switch
     {
-        0 => ((nint)Shared.Value.VoidTarget, (nint)Shared.Value.VoidInvoker),
-        1 => ((nint)Shared.Value.StringTarget, (nint)Shared.Value.StringInvoker),
+        0 => (Shared.Value.VoidTarget, Shared.Value.VoidInvoker),
+        1 => (Shared.Value.StringTarget, Shared.Value.StringInvoker),
         _ => throw new ArgumentOutOfRangeException(nameof(parameterCount)),
     };
     internal static nint Claim(nint method) => Shared.Value.Claim(1, method);
@@ -280,7 +280,7 @@ internal static class NativeCallbackExceptions
                 var original = il2Cpp.NativeException;
                 // Passes the native exception object itself, so the host raises that object rather
                 // than a new one.
-                config.Record(1, frame, ((Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase)original).Pointer, 0, null);
+                config.Record(1, frame, original.Pointer, 0, null);
                 GC.KeepAlive(original);
                 return true;
             }

@@ -896,7 +896,7 @@ internal sealed unsafe partial class NativeEventDebuggerMetadata : IDisposable
         for (int index = 0; index < type.MethodCount; index++)
         {
             INativeMethodInfoStruct? value = UnityVersionHandler.Wrap(
-                *((Il2CppMethodInfo**)type.Methods + index));
+                *(type.Methods + index));
             if (value != null && value.Slot == slot)
             {
                 if (found != null)

@@ -628,7 +628,7 @@ internal static class NativeJobContainerCodec<TContainer>
             uint header = NativeValueReference.ObjectHeaderSize();
             // The native value must be exactly 16 bytes, 8-aligned, with an instance size of
             // header plus 16, matching the payload struct.
-            if (header != (nint)sizeof(Il2CppObject)
+            if (header != sizeof(Il2CppObject)
                 || IL2CPP.il2cpp_class_value_size(klass, ref alignment) != 0x10 || alignment != 8
                 || IL2CPP.il2cpp_class_array_element_size(klass) != 0x10
                 || IL2CPP.il2cpp_class_instance_size(klass) != header + 0x10)

@@ -243,7 +243,7 @@ public static class NativeJobHandles
             return jobGroup?.FieldType == typeof(ulong) &&
                 version?.FieldType == typeof(int) &&
                 Marshal.OffsetOf<THandle>("jobGroup") == nint.Zero &&
-                Marshal.OffsetOf<THandle>("version") == (nint)8;
+                Marshal.OffsetOf<THandle>("version") == 8;
         }
     }
 

@@ -322,9 +322,9 @@ public sealed class NativeJobRegistration
 		// The order matches the five parameters that ResolveRegistrationMethod demands: two Type
 		// objects, then three objects. The last two are passed as null.
 		var arguments = stackalloc void*[5];
-		arguments[0] = ((Il2CppObjectBase)callback.PayloadType).Pointer.ToPointer();
-		arguments[1] = ((Il2CppObjectBase)userType).Pointer.ToPointer();
-		arguments[2] = ((Il2CppObjectBase)callback.Target).Pointer.ToPointer();
+		arguments[0] = callback.PayloadType.Pointer.ToPointer();
+		arguments[1] = userType.Pointer.ToPointer();
+		arguments[2] = callback.Target.Pointer.ToPointer();
 		arguments[3] = arguments[4] = null;
 		nint exception = 0;
 		try

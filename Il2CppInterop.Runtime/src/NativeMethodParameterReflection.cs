@@ -197,7 +197,7 @@ internal sealed class NativeMethodParameterReflection : IDisposable
 			foreach ((string name, int expected) in expectedFields)
 			{
 				var field = IL2CPP.il2cpp_class_get_field_from_name(parameter, name);
-				if (field == IntPtr.Zero || (uint)IL2CPP.il2cpp_field_get_offset(field) != expected) throw new NotSupportedException($"Native parameter field differs from its inspected layout: {name}");
+				if (field == IntPtr.Zero || IL2CPP.il2cpp_field_get_offset(field) != expected) throw new NotSupportedException($"Native parameter field differs from its inspected layout: {name}");
 			}
 			Register = Marshal.GetDelegateForFunctionPointer<RegisterBatch>(NativeAnimationCall.GetNativeExport("Il2CppInterop_RegisterMethodParameters"));
 			Unregister = Marshal.GetDelegateForFunctionPointer<UnregisterBatch>(NativeAnimationCall.GetNativeExport("Il2CppInterop_UnregisterMethodParameters"));

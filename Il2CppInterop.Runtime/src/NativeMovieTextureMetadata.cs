@@ -547,7 +547,7 @@ internal sealed partial class NativeMovieTextureMetadata : IDisposable
         ValidateReferenceLayout(texture, sizeof(Il2CppObject) + sizeof(nint));
         // Texture adds no instance fields, so its GC descriptor must equal that of
         // UnityEngine.Object.
-        if ((nint)native->gc_desc != (nint)unityNative->gc_desc)
+        if (native->gc_desc != unityNative->gc_desc)
             throw new NotSupportedException(
                 "Texture and Object have inconsistent fieldless GC layouts.");
         ValidateFields(texture, unityObject, systemObject);
@@ -617,7 +617,7 @@ internal sealed partial class NativeMovieTextureMetadata : IDisposable
     {
         var declaredField = (NativeFieldInfoStructHandler_24_0.Il2CppFieldInfo_24_0*)parent.Fields;
         if (declaredField->parent != parent.ClassPointer || declaredField->token != 0x0400_03F0 ||
-            Marshal.PtrToStringUTF8((nint)declaredField->name) != "GenerateAllMips" ||
+            Marshal.PtrToStringUTF8(declaredField->name) != "GenerateAllMips" ||
             (IL2CPP.il2cpp_field_get_flags((nint)declaredField) &
                 (int)FieldAttributes.Static) == 0 ||
             !IsType(declaredField->type, Il2CppClassPointerStore<int>.NativeClassPtr,
@@ -636,7 +636,7 @@ internal sealed partial class NativeMovieTextureMetadata : IDisposable
             var current = (NativeFieldInfoStructHandler_24_0.Il2CppFieldInfo_24_0*)field;
             if (++inherited != 1 || current->parent != unityObject.ClassPointer ||
                 current->token != 0x0400_0641 ||
-                Marshal.PtrToStringUTF8((nint)current->name) != "m_CachedPtr" ||
+                Marshal.PtrToStringUTF8(current->name) != "m_CachedPtr" ||
                 current->offset != sizeof(Il2CppObject) ||
                 !IsType(current->type, Il2CppClassPointerStore<nint>.NativeClassPtr,
                     Il2CppTypeEnum.IL2CPP_TYPE_I))

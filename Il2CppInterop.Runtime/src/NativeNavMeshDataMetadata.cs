@@ -65,7 +65,7 @@ internal sealed partial class NativeNavMeshDataMetadata : IDisposable {
 		// Preparation depends on the preloader's Class::Init being the function at this exact
 		// offset, so a missing or relocated resolver fails here.
 		if (InjectorHelpers.ClassInit == null
-			|| Marshal.GetFunctionPointerForDelegate(InjectorHelpers.ClassInit) != module.BaseAddress + (nint)NavMeshDataClassInitRva) throw new InvalidOperationException("NavMeshData preparation requires the preloader's matched Class::Init resolver.");
+			|| Marshal.GetFunctionPointerForDelegate(InjectorHelpers.ClassInit) != module.BaseAddress + NavMeshDataClassInitRva) throw new InvalidOperationException("NavMeshData preparation requires the preloader's matched Class::Init resolver.");
 		string file = module.FileName;
 		if (string.IsNullOrEmpty(file)) throw new NotSupportedException("The loaded GameAssembly has no file identity.");
 		using FileStream stream = File.OpenRead(file);
@@ -83,7 +83,7 @@ internal sealed partial class NativeNavMeshDataMetadata : IDisposable {
 		// The base must be a plain, initialized, non-generic reference class without finalizer or
 		// reference fields, of exactly the given size; interfaces are only accepted when allowed,
 		// and nonzero counts need non-null arrays.
-		if (wrapped.ValueType || wrapped.EnumType || wrapped.IsGeneric || wrapped.HasFinalize || (long)wrapped.InstanceSize != instanceSize
+		if (wrapped.ValueType || wrapped.EnumType || wrapped.IsGeneric || wrapped.HasFinalize || wrapped.InstanceSize != instanceSize
 			|| IL2CPP.il2cpp_class_has_references(pointer) || wrapped.TypeHierarchyDepth == 0 || (nint)wrapped.TypeHierarchy == 0
 			|| !allowInterfaces && (wrapped.InterfaceCount != 0 || wrapped.InterfaceOffsetsCount != 0) || wrapped.InterfaceCount != 0 && (nint)wrapped.ImplementedInterfaces == 0 || wrapped.InterfaceOffsetsCount != 0 && (nint)wrapped.InterfaceOffsets == 0 || !wrapped.InitializedAndNoError || !wrapped.IsVtableInitialized)
 			throw new NotSupportedException("A native NavMeshData base class differs from its inspected inheritance contract.");

@@ -344,10 +344,10 @@ public static partial class NativeShaderWarmupCalls
     }
 
     private static unsafe bool MatchesFrame() =>
-        sizeof(WarmupFrame) == 296 && Marshal.OffsetOf<WarmupFrame>(nameof(WarmupFrame.Call)) == (nint)0 &&
-        Marshal.OffsetOf<WarmupFrame>(nameof(WarmupFrame.Collection)) == (nint)8 && Marshal.OffsetOf<WarmupFrame>(nameof(WarmupFrame.Shader)) == (nint)16 &&
-        Marshal.OffsetOf<WarmupFrame>(nameof(WarmupFrame.Vertices)) == (nint)24 && Marshal.OffsetOf<WarmupFrame>(nameof(WarmupFrame.FromCollection)) == (nint)32 &&
-        Marshal.OffsetOf<WarmupFrame>(nameof(WarmupFrame.Status)) == (nint)36 && Marshal.OffsetOf<WarmupFrame>(nameof(WarmupFrame.Error)) == (nint)40;
+        sizeof(WarmupFrame) == 296 && Marshal.OffsetOf<WarmupFrame>(nameof(WarmupFrame.Call)) == 0 &&
+        Marshal.OffsetOf<WarmupFrame>(nameof(WarmupFrame.Collection)) == 8 && Marshal.OffsetOf<WarmupFrame>(nameof(WarmupFrame.Shader)) == 16 &&
+        Marshal.OffsetOf<WarmupFrame>(nameof(WarmupFrame.Vertices)) == 24 && Marshal.OffsetOf<WarmupFrame>(nameof(WarmupFrame.FromCollection)) == 32 &&
+        Marshal.OffsetOf<WarmupFrame>(nameof(WarmupFrame.Status)) == 36 && Marshal.OffsetOf<WarmupFrame>(nameof(WarmupFrame.Error)) == 40;
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)] private delegate nint GetEntry(uint abi, uint entry);
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)] internal delegate byte MainThreadCheck();
 }

@@ -282,7 +282,7 @@ public static class NativeSharedMemory
             // and the payload's native size must match the CLR size of TValue.
             if (!IL2CPP.il2cpp_class_is_valuetype(storageClass) ||
                 IL2CPP.il2cpp_class_has_references(storageClass) ||
-                IL2CPP.il2cpp_class_value_size(storageClass, ref storageSize) != (int)IntPtr.Size ||
+                IL2CPP.il2cpp_class_value_size(storageClass, ref storageSize) != IntPtr.Size ||
                 storageSize != (uint)IntPtr.Size ||
                 !IL2CPP.il2cpp_class_is_valuetype(valueClass) ||
                 IL2CPP.il2cpp_class_has_references(valueClass) ||

@@ -394,7 +394,7 @@ internal sealed unsafe partial class NativeStyleEnumMetadata : IDisposable
             throw new NotSupportedException("The native style animation generic has no declared methods.");
         for (int i = 0; i < klass.MethodCount; i++)
         {
-            var method = UnityVersionHandler.Wrap(((Il2CppMethodInfo**)klass.Methods)[i]) ??
+            var method = UnityVersionHandler.Wrap(klass.Methods[i]) ??
                 throw new NotSupportedException("The native style animation generic has missing method metadata.");
             if (method.Class != klass.ClassPointer)
                 throw new NotSupportedException("The native style animation generic has a mismatched declared method owner.");
@@ -472,7 +472,7 @@ internal sealed unsafe partial class NativeStyleEnumMetadata : IDisposable
             throw new NotSupportedException("A native style animation class has no declared method table.");
         for (int i = 0; i < owner.MethodCount; i++)
         {
-            var candidate = UnityVersionHandler.Wrap(((Il2CppMethodInfo**)owner.Methods)[i]);
+            var candidate = UnityVersionHandler.Wrap(owner.Methods[i]);
             if (candidate == null || Marshal.PtrToStringUTF8(candidate.Name) != name ||
                 candidate.ParametersCount != parameters)
                 continue;
@@ -535,7 +535,7 @@ internal sealed unsafe partial class NativeStyleEnumMetadata : IDisposable
             throw Unavailable($"the declaring class has {generic->context.class_inst->type_argc} generic arguments instead of one");
         if (generic->context.class_inst->type_argv == null)
             throw Unavailable("the declaring class argument table is missing");
-        if (!IsType((Il2CppTypeStruct*)generic->context.class_inst->type_argv[0], integer, Il2CppTypeEnum.IL2CPP_TYPE_I4))
+        if (!IsType(generic->context.class_inst->type_argv[0], integer, Il2CppTypeEnum.IL2CPP_TYPE_I4))
             throw Unavailable("the declaring class argument does not identify native System.Int32");
     }
 
@@ -593,7 +593,7 @@ internal sealed unsafe partial class NativeStyleEnumMetadata : IDisposable
             throw Unavailable("the abstract declaration flags or generic state differ");
         // The slot must lie inside the parent vtable. This keeps the index at the next vtable read
         // in range.
-        if ((uint)method.Token != (indexed ? 0x060013F2u : 0x060013F1u) ||
+        if (method.Token != (indexed ? 0x060013F2u : 0x060013F1u) ||
             method.Slot != (indexed ? 12 : 11) || method.Slot >= parent.VtableCount)
         {
             throw Unavailable("the declaration token or inherited slot differs");

@@ -145,7 +145,7 @@ internal sealed partial class NativeVideoPlaybackMetadata
             }
             for (var index = 0; index < parameters.Length; index++)
             {
-                var type = (IntPtr)IL2CPP.il2cpp_method_get_param(method, (uint)index);
+                var type = IL2CPP.il2cpp_method_get_param(method, (uint)index);
                 var wrappedType = UnityVersionHandler.Wrap((Il2CppTypeStruct*)type);
                 // Each parameter must be by-value, carry no attributes and resolve to exactly the
                 // expected class.

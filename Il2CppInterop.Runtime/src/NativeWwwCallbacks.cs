@@ -100,7 +100,7 @@ internal static class NativeWwwCallbacks
             !IL2CPP.il2cpp_class_has_references(native) ||
             IL2CPP.il2cpp_class_value_size(native, ref align) != 24 || align != 8 ||
             IL2CPP.il2cpp_class_array_element_size(native) != 24 ||
-            IL2CPP.il2cpp_class_instance_size(native) != (long)(header + 24U))
+            IL2CPP.il2cpp_class_instance_size(native) != header + 24U)
             throw new NotSupportedException(
                 "CachedAssetBundle does not match the required 24-byte reference-bearing layout.");
         var iterator = IntPtr.Zero;

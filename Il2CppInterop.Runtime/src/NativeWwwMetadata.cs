@@ -781,7 +781,7 @@ internal sealed unsafe partial class NativeWwwMetadata : IDisposable
         if (klass.ValueType || klass.EnumType || klass.IsGeneric || klass.HasFinalize ||
             (nint)klass.DeclaringType != 0 || (klass.Flags & semantics) != 0 ||
             klass.FieldCount != 0 || klass.InstanceSize != 16 || klass.ActualSize != 16 || klass.NativeSize != -1 ||
-            raw->static_fields_size != 0 || raw->thread_static_fields_size != 0 || (nint)raw->static_fields != 0 ||
+            raw->static_fields_size != 0 || raw->thread_static_fields_size != 0 || raw->static_fields != 0 ||
             raw->stack_slot_size != nint.Size || raw->element_size != nint.Size ||
             raw->minimumAlignment != nint.Size || raw->packingSize != 0 || raw->rank != 0 ||
             raw->event_count != 0 || raw->nested_type_count != 0 || raw->cctor_finished_or_no_cctor != 1 ||

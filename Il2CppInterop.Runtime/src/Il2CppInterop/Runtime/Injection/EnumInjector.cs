@@ -26,7 +26,7 @@ internal static unsafe class EnumInjector
         string namespaze, string name, nint underlying, Func<int, nint> allocate, Func<string, nint> utf8)
     {
         uint alignment = 0;
-        int size = (int)IL2CPP.il2cpp_class_value_size(underlying, ref alignment);
+        int size = IL2CPP.il2cpp_class_value_size(underlying, ref alignment);
         var klass = ClassInjector.DeriveClass(enumBase.Pointer, name, namespaze,
             Il2CppClassAttributes.TYPE_ATTRIBUTE_PUBLIC | Il2CppClassAttributes.TYPE_ATTRIBUTE_SEALED |
             Il2CppClassAttributes.TYPE_ATTRIBUTE_SERIALIZABLE, allocate, utf8);
