@@ -667,7 +667,7 @@ internal sealed unsafe partial class NativeStyleEnumMetadata : IDisposable
         if (nativeClass == nint.Zero || nativeClass != Class)
             throw new ArgumentException("The native class is not the published ValuesEnum declaration.", nameof(nativeClass));
         var wrapperType = typeof(T);
-        var base1 = wrapperType.BaseType;
+        var immediateBase = wrapperType.BaseType;
         // Both identities and the one-argument declaring-class proof are checked
         // before registration.
         if (wrapperType.IsAbstract || wrapperType.IsGenericType || wrapperType.Assembly.IsDynamic ||
@@ -682,10 +682,10 @@ internal sealed unsafe partial class NativeStyleEnumMetadata : IDisposable
                 System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Length != 0 ||
             // Validate the actually bound wrapper's immediate base, not the
             // generic parameter constraint, so a redefined derived type is rejected.
-            base1 == null || !base1.IsConstructedGenericType || base1.GetGenericArguments().Length != 1 ||
-            base1.GetGenericArguments()[0] != typeof(int) ||
-            base1.Assembly != wrapperType.Assembly || base1.GetGenericTypeDefinition().DeclaringType !=
-                wrapperType.DeclaringType || Il2CppClassPointerStore.GetNativeClassPointer(base1) != nativeBase)
+            immediateBase == null || !immediateBase.IsConstructedGenericType || immediateBase.GetGenericArguments().Length != 1 ||
+            immediateBase.GetGenericArguments()[0] != typeof(int) ||
+            immediateBase.Assembly != wrapperType.Assembly || immediateBase.GetGenericTypeDefinition().DeclaringType !=
+                wrapperType.DeclaringType || Il2CppClassPointerStore.GetNativeClassPointer(immediateBase) != nativeBase)
         {
             throw new ArgumentException("The ValuesEnum receiver is not its matching native UIElements wrapper.", nameof(T));
         }
